@@ -1,0 +1,15 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace BribeRio.Guard.Core.Quarantine;
+
+/// <summary>
+/// Isolated is the zero value and the default for an unset state.
+/// </summary>
+public enum QuarantineState
+{
+    Isolated,
+    Restored,
+    Deleted,
+}
