@@ -328,4 +328,12 @@ public sealed class CompoundFile
         public bool IsStream => Type == 2;
         public bool IsStorage => Type is 1 or 5;
     }
+
+    /// <summary>MS-CFB 2.6.1 Object-Type values, compared with <see cref="Entry.Type"/>.</summary>
+    public static class EntryType
+    {
+        public const int Storage = 1;
+        public const int Stream = 2;
+        public const int Root = 5;
+    }
 }

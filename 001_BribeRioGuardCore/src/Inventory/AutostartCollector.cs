@@ -436,7 +436,7 @@ public sealed partial class AutostartCollector
         }
         // unsigned binary outside the Windows folder
         var unsignedExternal = e.FileExists
-            && e.Signature is { State: SignatureState.Missing or SignatureState.BadDigest or SignatureState.Untrusted }
+            && e.Signature is { State: SignatureState.NotSigned or SignatureState.BadDigest or SignatureState.Untrusted }
             && !fileLow.StartsWith(_windows.ToLowerInvariant() + "\\", StringComparison.Ordinal);
         if (unsignedExternal)
         {

@@ -16,8 +16,8 @@ public sealed record InstalledProgram(
     string? Publisher,
     DateTime? InstallDate,
     bool Machine,
-    bool Is32Bit,
-    string? InstallLocation);
+    bool Is32Bit = false,
+    string? InstallLocation = null);
 
 /// <summary>
 /// Reads the three uninstall branches and merges them into one list sorted by name, without

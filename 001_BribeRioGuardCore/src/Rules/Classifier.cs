@@ -261,7 +261,7 @@ public static class Classifier
 		if (findings.Any(f => f.Kind == FindingKind.Malware)) return Model.ItemOutcome.Detected;
 		if (findings.Any(f => f.Kind == FindingKind.Suspicious)) return Model.ItemOutcome.Suspicious;
 		if (findings.Count > 0) return Model.ItemOutcome.Hint;
-		if (coverage != Coverage.Complete) return Model.ItemOutcome.Unchecked;
+		if (coverage != Coverage.Full) return Model.ItemOutcome.Unchecked;
 		return Model.ItemOutcome.NoFinding;
 	}
 

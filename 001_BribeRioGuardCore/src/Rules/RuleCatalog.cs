@@ -24,12 +24,12 @@ public static class RuleCatalog
     public static bool TryGet(string id, out DetectionRule rule) => ById.TryGetValue(id, out rule!);
 
     // Standard explanation for every hint about pattern, name and metadata.
-    private static readonly Text NoMalwareProof = new(
+    private static readonly Text2 NoMalwareProof = new(
         "Dieses Merkmal allein beweist keine Schadsoftware. Ihr Virenschutz hat den Inhalt gesondert geprüft (siehe „Virenschutz“).",
         "This trait alone does not prove malware. Your antivirus checked the content separately (see “Antivirus”).");
 
     // Standard warning for content from unknown sources.
-    private static readonly Text AdviceUnknownSender = new(
+    private static readonly Text2 AdviceUnknownSender = new(
         "Öffnen Sie die Datei nur, wenn Sie Absender und Zweck kennen. Im Zweifel beim Absender auf einem anderen Weg nachfragen.",
         "Open the file only if you know the sender and the purpose. If in doubt, ask the sender through another channel.");
 

@@ -374,7 +374,7 @@ public sealed class FileScanner
             if (options.Scope == ScanScope.RiskFormats && lowRiskContent)
             {
                 // RiskFormats never reads or hashes ordinary content (SPEC §7.3.2).
-                var metadataFindings = Classifier.Evaluate(Context(item, file.Name, null));
+                var metadataFindings = Classifier.Evaluate(Context(item, file.Name, null), []);
                 item.Findings.AddRange(metadataFindings);
                 // With no findings the item becomes Skipped, which Run neither lists nor reports
                 // as a finding.
@@ -545,11 +545,11 @@ public sealed class FileScanner
     private void Finish(ScanItemResult item, ItemContext ctx, List<Evidence> evidence)
     {
         item.Findings.AddRange(Classifier.Evaluate(ctx, evidence));
-        // Complete needs a provider answer and no unchecked part at all. Anything learned short of
+        // Full needs a provider answer and no unchecked part at all. Anything learned short of
         // that, whether an answer, evidence or only a hash, gives Partial. Example: a file over
         // MaxContentBytes has a hash and TooLarge, so it is Partial.
         item.Coverage = item.ProviderChecked && item.Unchecked.Count == 0
-            ? Coverage.Complete
+            ? Coverage.Full
             : item.ProviderChecked || evidence.Count > 0 || item.Sha256 is not null
                 ? Coverage.Partial
                 : Coverage.None;
@@ -572,7 +572,7 @@ public sealed class FileScanner
 
             // Only a confirmed answer is kept: availability and failures are transient and
             // must be asked again rather than pinned for the whole scan (SPEC §10.6).
-            if (provider.Verdict is ProviderVerdict.Clean or ProviderVerdict.Detected
+            if (provider.Verdict is ProviderVerdict.NotDetected or ProviderVerdict.Detected
                 or ProviderVerdict.BlockedByAdmin)
             {
                 _providerCache[sha256] = provider;
@@ -581,7 +581,7 @@ public sealed class FileScanner
 
         switch (provider.Verdict)
         {
-            case ProviderVerdict.Clean:
+            case ProviderVerdict.NotDetected:
             case ProviderVerdict.Detected:
             case ProviderVerdict.BlockedByAdmin:
                 // Admin-blocked content counts as checked, like a definite answer.
@@ -712,8 +712,8 @@ public sealed class FileScanner
         // A signature result is required. With CheckSignatures off, Signature is null and no brand
         // evidence is added.
         if (RemoteAdmin.ClaimedBrand(file.Name) is { } brand &&
-            item.Signature is { State: SignatureState.NotSigned or SignatureState.Invalid
-                or SignatureState.NoTrust })
+            item.Signature is { State: SignatureState.NotSigned or SignatureState.BadDigest
+                or SignatureState.Untrusted })
         {
             evidence.Add(new Evidence("name", "NAME_BRAND_UNSIGNED", brand));
         }
@@ -848,7 +848,7 @@ public sealed class FileScanner
             // gathered before the throw are kept.
             item.Unchecked.Add(new UncheckedPart(
                 ex is InvalidDataException or EndOfStreamException
-                    ? UncheckedReason.Damaged : UncheckedReason.Error,
+                    ? UncheckedReason.Damaged : UncheckedReason.ParserFailed,
                 $"{item.Kind}:{(ex is InvalidDataException ? ex.Message : ex.GetType().Name)}"));
         }
     }
@@ -1029,7 +1029,7 @@ public sealed class FileScanner
                     : failure == "MAX_CONTENT" ? UncheckedReason.TooLarge
                     : failure.StartsWith("ZIP_METHOD_", StringComparison.Ordinal) ||
                       failure == "ZIP_ENCRYPTION_UNSUPPORTED" ? UncheckedReason.Unsupported
-                    : UncheckedReason.RequiresPassword, failure));
+                    : UncheckedReason.Encrypted, failure));
                 FinishChild(childItem, entry.Name, null, new List<Evidence>(), results);
                 continue;
             }
