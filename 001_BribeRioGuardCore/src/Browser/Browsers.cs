@@ -225,6 +225,53 @@ public static partial class Browsers
         finally { foreach (var d in docs) d.Dispose(); }
     }
 
+    // Firefox lists its add-ons in extensions.json; only those of type "extension" are read.
+    // Built-in and system add-ons (app-builtin, app-system-defaults, app-system-addons) are
+    // skipped like the Chromium components.
+    private static List<BrowserExtension> ReadFirefoxExtensions(BrowserProfile profile)
+    {
+        var list = new List<BrowserExtension>();
+        try
+        {
+            using var doc = JsonDocument.Parse(ReadShared(Path.Combine(profile.Folder, "extensions.json")));
+            if (!doc.RootElement.TryGetProperty("addons", out var addons) || addons.ValueKind != JsonValueKind.Array) return list;
+            foreach (var a in addons.EnumerateArray())
+            {
+                var id = Str(a, "id");
+                var location = Str(a, "location") ?? "";
+                if (id == null || Str(a, "type") != "extension"
+                    || location is "app-builtin" or "app-system-defaults" or "app-system-addons") continue;
+
+                // Where it came from: a policy, a temporary (folder) load, or a file another program
+                // put into the profile or a system/registry location; "amo" is addons.mozilla.org.
+                var origin = a.TryGetProperty("installTelemetryInfo", out var ti) ? Str(ti, "source") : null;
+                var source = origin == "enterprise-policy" ? ExtensionSource.Policy
+                    : location == "app-temporary" ? ExtensionSource.Unpacked
+                    : a.TryGetProperty("foreignInstall", out var fi) && fi.ValueKind == JsonValueKind.True
+                      || location.StartsWith("winreg-", StringComparison.Ordinal) || location.StartsWith("app-system-", StringComparison.Ordinal)
+                      || location == "app-global" ? ExtensionSource.ByProgram
+                    : origin == "amo" ? ExtensionSource.Store
+                    : ExtensionSource.Other;
+
+                var perms = a.TryGetProperty("userPermissions", out var up) ? up : default;
+                list.Add(new BrowserExtension
+                {
+                    Profile = profile, Id = id,
+                    Name = (a.TryGetProperty("defaultLocale", out var dl) ? Str(dl, "name") : null) ?? id,
+                    Version = Str(a, "version"),
+                    Enabled = a.TryGetProperty("active", out var ac) && ac.ValueKind == JsonValueKind.True,
+                    Source = source,
+                    Permissions = Strings(perms, "permissions").Distinct().ToList(),
+                    Hosts = Strings(perms, "origins").Distinct().ToList(),
+                    // installDate is in milliseconds since the Unix epoch.
+                    Installed = a.TryGetProperty("installDate", out var d) && d.ValueKind == JsonValueKind.Number && d.TryGetInt64(out var ms) && ms > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(ms) : null,
+                });
+            }
+        }
+        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException) { }
+        return list.OrderBy(e => e.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
+    }
+
     private static void Assess(BrowserExtension e, IReadOnlySet<string> forced)
     {
         // The profile id is part of the key, so one extension installed in two profiles gives
@@ -632,7 +679,7 @@ WHERE n.name = 'downloads/destinationFileURI' AND a.dateAdded >= $since ORDER BY
         var src = Path.Combine(profile.Folder, "permissions.sqlite");
         if (!File.Exists(src)) return list;
         // Unlike downloads, this copy goes under the system temp folder.
-        var dir = Path.Combine(Path.GetTempPath(), "IxmeRex-perm-" + Guid.NewGuid().ToString("N")[..8]);
+        var dir = Path.Combine(Path.GetTempPath(), "perm-" + Guid.NewGuid().ToString("N")[..8]);
         try
         {
             // Created inside the try, so a failure here returns an empty list like any other read

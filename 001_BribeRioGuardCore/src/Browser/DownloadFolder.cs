@@ -7,7 +7,7 @@ namespace BribeRio.Guard.Core.Browser;
 
 /// <summary>Ten plik pobrany z sieci wraz z tym, co o nim wiemy.</summary>
 public sealed record DownloadedFile(string Path, long Size, DateTime LastWriteUtc,
-    ZoneInfo Zone, FileKind Kind);
+    ZoneInfo? Zone, FileKind Kind);
 
 /// <summary>
 /// Katalog, w którym lądują pliki z internetu.
