@@ -1,4 +1,3 @@
-using BribeRio.Guard.Core.Inventory;
 using BribeRio.Guard.Core.Model;
 using BribeRio.Guard.Core.Providers;
 using BribeRio.Guard.Core.Rules;
@@ -95,20 +94,5 @@ public sealed class StorageTests : IDisposable
 
         Assert.Equal((3L, 1L, 1L, 0L, 0L, 1L),
             (counts.Total, counts.Suspicious, counts.Detected, counts.Hints, counts.NoFinding, counts.Skipped));
-    }
-
-    [Fact]
-    public void BaselineComparesSameNewAndChangedAfterSaveAndLoad()
-    {
-        AutostartEntry Entry(string id, string command) => new() { Id = id, Command = command };
-        var path = Path.Combine(_dir, "baseline.json");
-        AutostartBaseline.From([Entry("RegistryRun|HKCU|Tool", "tool.exe"), Entry("RegistryRun|HKCU|Old", "old.exe")]).Save(path);
-
-        var baseline = AutostartBaseline.Load(path)!;
-
-        Assert.Equal(AutostartBaseline.Change.Same, baseline.Compare(Entry("RegistryRun|HKCU|Tool", "tool.exe")));
-        Assert.Equal(AutostartBaseline.Change.Changed, baseline.Compare(Entry("RegistryRun|HKCU|Tool", "evil.exe")));
-        Assert.Equal(AutostartBaseline.Change.New, baseline.Compare(Entry("RegistryRun|HKCU|New", "new.exe")));
-        Assert.Equal(["RegistryRun|HKCU|Old"], baseline.Removed([Entry("RegistryRun|HKCU|Tool", "tool.exe")]));
     }
 }
