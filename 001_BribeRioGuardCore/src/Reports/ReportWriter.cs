@@ -161,7 +161,7 @@ public static class ReportWriter
                 {
                     // Detail is read through Length, so it must not be null; an empty detail adds
                     // no parentheses.
-                    Fact(de ? "Ungeprüft" : "Not checked", CoreTexts.Reason(u.Reason, de) + (u.Detail.Length > 0 ? " (" + u.Detail + ")" : ""));
+                    Fact(de ? "Ungeprüft" : "Not checked", CoreTexts.Reason(u.Reason, de) + (u.Detail.Length > 0 ? " (" + CoreTexts.UncheckedDetail(u.Detail, de) + ")" : ""));
                 }
                 sb.Append("</table>");
                 // Malware findings come first, then the rest by severity, highest first.
