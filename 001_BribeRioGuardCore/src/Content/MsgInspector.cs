@@ -182,7 +182,7 @@ public static partial class MsgInspector
     /// One instance per Parse call. Its counters and flags are shared by every nesting level, so
     /// the limits cover the whole document.
     /// </summary>
-    private sealed class Reader
+    internal sealed class Reader
     {
         public required CompoundFile Cf { get; init; }
         public required long MaxAttachmentBytes { get; init; }
@@ -1590,7 +1590,7 @@ public static partial class MsgInspector
     private const string OidEnvelopedData = "1.2.840.113549.1.7.3";
     private const string OidAuthEnvelopedData = "1.2.840.113549.1.9.16.1.23";
 
-    private static void ReadMime(Reader r, byte[] data, MailMessage msg, int depth, int mimeDepth, bool messageHeaders = false)
+    internal static void ReadMime(Reader r, byte[] data, MailMessage msg, int depth, int mimeDepth, bool messageHeaders = false)
     {
         // Latin-1 maps bytes 1:1, so every part can be turned back into its
         // original bytes.
@@ -1800,7 +1800,7 @@ public static partial class MsgInspector
 
     // Tolerant base64: characters outside the alphabet are skipped, padding
     // ends the data, so no length has to be valid.
-    private static byte[] DecodeBase64(ReadOnlySpan<char> s)
+    internal static byte[] DecodeBase64(ReadOnlySpan<char> s)
     {
         // Upper bound: 4 characters yield at most 3 bytes, and up to 3 leftover characters yield
         // at most 2.
