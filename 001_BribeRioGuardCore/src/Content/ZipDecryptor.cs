@@ -2,6 +2,7 @@ using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -348,6 +349,102 @@ public static partial class ZipDecryptor
         => (flags & FlagUtf8) == 0
             ? Cp437.GetString(name)
             : Encoding.UTF8.GetString(name);
+
+    /// <summary>
+    /// Opens one entry at its local header: WinZip AES through <see cref="OpenAes"/>, otherwise
+    /// traditional ZipCrypto. Strong encryption and masked local headers are refused.
+    /// </summary>
+    private static Result? Open(
+        ReadOnlySpan<byte> zip,
+        Record record,
+        List<byte[]> candidates,
+        long maxOutputBytes,
+        out string? failure)
+    {
+        if ((record.Flags & (FlagStrongEncryption | FlagMaskedHeader)) != 0)
+            return Fail(EncryptionUnsupported, out failure);
+        // The data follows the local header's own name and extra. The sizes come from the central
+        // record, since with a data descriptor the local ones are zero.
+        if (record.LocalOffset > zip.Length - LocalSize || U32(zip, (int)record.LocalOffset) != SigLocal)
+            return Fail(Damaged, out failure);
+        var local = (int)record.LocalOffset;
+        var start = (long)local + LocalSize + U16(zip, local + 26) + U16(zip, local + 28);
+        if (start + record.CompressedSize > zip.Length)
+            return Fail(Damaged, out failure);
+        var data = zip.Slice((int)start, (int)record.CompressedSize);
+
+        if (record.Method == MethodAes)
+        {
+            // The AES field holds version, vendor, strength and the real method: 7 bytes.
+            var aes = FindExtra(zip.Slice(record.ExtraOffset, record.ExtraLength), ExtraAes);
+            return aes.Length < 7
+                ? Fail(Damaged, out failure)
+                : OpenAes(data, record, aes, candidates, maxOutputBytes, out failure);
+        }
+        if (record.Method is not MethodStored and not MethodDeflate)
+            return Fail(MethodPrefix + record.Method, out failure);
+        if (record.UncompressedSize > maxOutputBytes || record.UncompressedSize > Array.MaxLength)
+            return Fail(MaxContent, out failure);
+        if (data.Length < ZipCryptoHeader)
+            return Fail(Damaged, out failure);
+
+        // The last byte of the 12-byte header repeats the high byte of the CRC, or with a data
+        // descriptor that of the modification time, which is known before the CRC.
+        var check = (record.Flags & FlagDataDescriptor) != 0 ? (byte)(record.ModTime >> 8) : (byte)(record.Crc >> 24);
+        Span<byte> header = stackalloc byte[ZipCryptoHeader];
+        var plain = new byte[data.Length - ZipCryptoHeader];
+        string? lastFailure = null;
+        foreach (var candidate in candidates)
+        {
+            var keys = new ZipCryptoKeys(candidate);
+            keys.Decrypt(data[..ZipCryptoHeader], header);
+            if (header[^1] != check)
+                continue;
+            // About one wrong password in 256 passes the check byte; the CRC decides, and a
+            // failure here only moves on to the next candidate.
+            keys.Decrypt(data[ZipCryptoHeader..], plain);
+            var output = Unpack(plain, record.Method, record.UncompressedSize);
+            if (output is not null && Crc32(output) == record.Crc)
+            {
+                failure = null;
+                return new Result(output, Method.ZipCrypto);
+            }
+            lastFailure = CrcMismatch;
+        }
+
+        return Fail(lastFailure ?? PasswordWrong, out failure);
+    }
+
+    /// <summary>
+    /// Stored or deflated data of exactly uncompressedSize bytes. Another method, more or less
+    /// output than declared or a broken stream gives null. The output grows from InitialOutput,
+    /// so a forged size allocates nothing up front.
+    /// </summary>
+    private static byte[]? Unpack(ReadOnlySpan<byte> compressed, int method, long uncompressedSize)
+    {
+        if (method == MethodStored)
+            return compressed.Length == uncompressedSize ? compressed.ToArray() : null;
+        if (method != MethodDeflate)
+            return null;
+        try
+        {
+            using var inflater = new DeflateStream(new MemoryStream(compressed.ToArray()), CompressionMode.Decompress);
+            using var output = new MemoryStream((int)Math.Min(uncompressedSize, InitialOutput));
+            Span<byte> chunk = stackalloc byte[4096];
+            int read;
+            while ((read = inflater.Read(chunk)) > 0)
+            {
+                if (output.Length + read > uncompressedSize)
+                    return null;
+                output.Write(chunk[..read]);
+            }
+            return output.Length == uncompressedSize ? output.ToArray() : null;
+        }
+        catch (InvalidDataException)
+        {
+            return null;
+        }
+    }
 
     private static Result? OpenAes(
         ReadOnlySpan<byte> data,
