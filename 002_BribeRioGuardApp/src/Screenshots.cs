@@ -115,7 +115,7 @@ internal static class Screenshots
                                              ?? main.Scan.Items.FirstOrDefault();
                     break;
                 case "scan-mail-message":
-                    main.Scan.SelectedItem = main.Scan.Items.FirstOrDefault(i => i.Item.Kind == FileKind.MailMessage && i.Item.InnerPath is null)
+                    main.Scan.SelectedItem = main.Scan.Items.FirstOrDefault(i => i.Item.Kind == FileKind.Mail && i.Item.InnerPath is null)
                                              ?? main.Scan.Items.FirstOrDefault();
                     break;
                 case "quarantine":
@@ -169,7 +169,7 @@ internal static class Screenshots
         window.Show();
         await Settle();
 
-        main.StartScan(ScanMode.Folder, roots: [folder]);
+        main.StartScan(ScanMode.Custom, roots: [folder]);
         // IsRunning is read right after StartScan; it appears in the diagnostics as "Lief an".
         bool sawRunning = main.Scan.IsRunning;
         // The loop polls every 100 ms for at most three minutes. On timeout the image and
@@ -286,7 +286,7 @@ internal static class Screenshots
     private static ScanReport CleanReport(ProviderInfo provider) => new()
     {
         Mode = ScanMode.Quick,
-        State = ScanState.Complete,
+        State = ScanState.Completed,
         StartedUtc = DateTimeOffset.UtcNow.AddHours(-2),
         FinishedUtc = DateTimeOffset.UtcNow.AddHours(-2).AddMinutes(3),
         Provider = provider,
@@ -401,26 +401,26 @@ internal static class Screenshots
             Elevated = false,
             OsName = "Windows 11 Pro 25H2 (Build 26200.7462)"
         };
-        Add("av", StateLevel.Ok, new Text2("Virenschutz", "Antivirus"), new Text2("Microsoft Defender Antivirus", "Microsoft Defender Antivirus"),
+        Add("av", StateLevel.Good, new Text2("Virenschutz", "Antivirus"), new Text2("Microsoft Defender Antivirus", "Microsoft Defender Antivirus"),
             new Text2("Eingeschaltet und laut Windows aktuell.", "Turned on and up to date according to Windows."));
-        Add("defender", StateLevel.Ok, new Text2("Microsoft Defender", "Microsoft Defender"), new Text2("Echtzeitschutz an", "Real-time protection on"),
+        Add("defender", StateLevel.Good, new Text2("Microsoft Defender", "Microsoft Defender"), new Text2("Echtzeitschutz an", "Real-time protection on"),
             new Text2("Erkennungsdaten 1.443.512.0 vom 09.12.2026 07:12, Manipulationsschutz an.", "Detection data 1.443.512.0 of 12/9/2026 7:12 AM, tamper protection on."));
-        Add("amsi", StateLevel.Ok, new Text2("Inhaltsprüfung für Guard", "Content check for Guard"), new Text2("Microsoft Defender Antivirus", "Microsoft Defender Antivirus"),
+        Add("amsi", StateLevel.Good, new Text2("Inhaltsprüfung für Guard", "Content check for Guard"), new Text2("Microsoft Defender Antivirus", "Microsoft Defender Antivirus"),
             new Text2("Guard übergibt geprüfte Inhalte über AMSI an diesen Virenschutz.", "Guard hands checked content to this antivirus through AMSI."));
-        Add("firewall", StateLevel.Ok, new Text2("Firewall", "Firewall"), new Text2("Windows-Firewall an", "Windows Firewall on"),
+        Add("firewall", StateLevel.Good, new Text2("Firewall", "Firewall"), new Text2("Windows-Firewall an", "Windows Firewall on"),
             new Text2("In allen Netzwerkprofilen eingeschaltet.", "Turned on in all network profiles."));
-        Add("os", StateLevel.Ok, new Text2("Windows", "Windows"), new Text2(s.OsName, s.OsName),
+        Add("os", StateLevel.Good, new Text2("Windows", "Windows"), new Text2(s.OsName, s.OsName),
             new Text2("Sicherheitsupdates bis 12.10.2027 (Windows 11 25H2, Home/Pro).", "Security updates until 10/12/2027 (Windows 11 25H2, Home/Pro)."));
         if (allGood)
-            Add("updates", StateLevel.Ok, new Text2("Windows-Updates", "Windows updates"), new Text2("Zuletzt 05.12.2026", "Last 12/5/2026"),
+            Add("updates", StateLevel.Good, new Text2("Windows-Updates", "Windows updates"), new Text2("Zuletzt 05.12.2026", "Last 12/5/2026"),
                 new Text2("Vor 4 Tagen.", "4 days ago."));
         else
-            Add("updates", StateLevel.Warning, new Text2("Windows-Updates", "Windows updates"), new Text2("Zuletzt 21.10.2026", "Last 10/21/2026"),
+            Add("updates", StateLevel.Attention, new Text2("Windows-Updates", "Windows updates"), new Text2("Zuletzt 21.10.2026", "Last 10/21/2026"),
                 new Text2("Seit 49 Tagen kein Update installiert. Windows Update öffnen und Updates installieren.", "No update installed for 49 days. Open Windows Update and install updates."));
-        Add("uac", StateLevel.Ok, new Text2("Benutzerkontensteuerung", "User Account Control"), new Text2("An", "On"));
-        Add("secureboot", StateLevel.Ok, new Text2("Sicherer Start", "Secure Boot"), new Text2("An", "On"));
-        Add("smartscreen", StateLevel.Ok, new Text2("SmartScreen für Apps und Dateien", "SmartScreen for apps and files"), new Text2("An", "On"));
-        Add("rdp", StateLevel.Notice, new Text2("Remotedesktop", "Remote Desktop"), new Text2("Eingeschaltet", "Turned on"),
+        Add("uac", StateLevel.Good, new Text2("Benutzerkontensteuerung", "User Account Control"), new Text2("An", "On"));
+        Add("secureboot", StateLevel.Good, new Text2("Sicherer Start", "Secure Boot"), new Text2("An", "On"));
+        Add("smartscreen", StateLevel.Good, new Text2("SmartScreen für Apps und Dateien", "SmartScreen for apps and files"), new Text2("An", "On"));
+        Add("rdp", StateLevel.Info, new Text2("Remotedesktop", "Remote Desktop"), new Text2("Eingeschaltet", "Turned on"),
             new Text2("Andere Rechner können sich anmelden. Nur eingeschaltet lassen, wenn Sie es nutzen, und starke Kennwörter verwenden.", "Other computers can sign in. Keep it on only if you use it, with strong passwords."));
         return s;
 
@@ -442,21 +442,21 @@ internal static class Screenshots
         var ms = new SignatureInfo(SignatureState.Valid, "Microsoft Windows", true);
         var list = new List<AutostartEntry>
         {
-            Entry("Updater", AutostartSource.RunKey, @"HKCU\Software\Microsoft\Windows\CurrentVersion\Run",
+            Entry("Updater", AutostartSource.RegistryRun, @"HKCU\Software\Microsoft\Windows\CurrentVersion\Run",
                 @"powershell.exe -w hidden -enc SQBFAFgAIAAoAE4AZQB3AC0ATwBiAGoAZQBjAHQAKQA=",
                 @"C:\Windows\System32\WindowsPowerShell\v1.0\powershell.exe", ms, machine: false, toggle: true, enabled: true,
                 F("AU-003", "u", new Evidence("autostart", "SCRIPT_HOST", "powershell.exe"),
                     new Evidence("autostart", "STRONG_ARGS", "-enc -w hidden"))),
-            Entry("Druckerhilfe", AutostartSource.RunKey, @"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Run",
+            Entry("Druckerhilfe", AutostartSource.RegistryRun, @"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Run",
                 @"""C:\Users\Muster\AppData\Local\Temp\prnhelp.exe"" /tray", @"C:\Users\Muster\AppData\Local\Temp\prnhelp.exe",
-                new SignatureInfo(SignatureState.Unsigned, null, false), machine: true, toggle: true, enabled: true,
+                new SignatureInfo(SignatureState.NotSigned, null, false), machine: true, toggle: true, enabled: true,
                 F("AU-002", "d", new Evidence("autostart", "DROP_FOLDER", @"C:\Users\Muster\AppData\Local\Temp\prnhelp.exe")),
                 F("AU-004", "d2", new Evidence("authenticode", "SIG_NONE", "prnhelp.exe"))),
             Entry("Fernwartung Helpdesk", AutostartSource.Service, @"HKLM\SYSTEM\CurrentControlSet\Services\HelpdeskSvc",
                 @"""C:\Program Files\Fernwartung\helpdesk.exe"" --service", @"C:\Program Files\Fernwartung\helpdesk.exe",
                 new SignatureInfo(SignatureState.Valid, "Beispiel Fernwartung GmbH"), machine: true, toggle: false, enabled: true,
                 F("AU-008", "f", new Evidence("autostart", "REMOTE_TOOL", "Fernwartung Helpdesk"))),
-            Entry("BribeRio", AutostartSource.RunKey, @"HKCU\Software\Microsoft\Windows\CurrentVersion\Run",
+            Entry("BribeRio", AutostartSource.RegistryRun, @"HKCU\Software\Microsoft\Windows\CurrentVersion\Run",
                 @"""C:\Program Files\BribeRio\BribeRio.exe"" --minimized", @"C:\Program Files\BribeRio\BribeRio.exe",
                 new SignatureInfo(SignatureState.Valid, "BribeRio"), machine: false, toggle: true, enabled: true),
             Entry("Sicherung nachts", AutostartSource.ScheduledTask, @"\Sicherung nachts",
@@ -514,7 +514,7 @@ internal static class Screenshots
         public ProviderResult Scan(ReadOnlySpan<byte> content, string contentName)
             => content.IndexOf(System.Text.Encoding.ASCII.GetBytes(Marker)) >= 0
                 ? new ProviderResult(ProviderVerdict.Detected, 32768)
-                : new ProviderResult(ProviderVerdict.Clean, 1);
+                : new ProviderResult(ProviderVerdict.NotDetected, 1);
         public void Dispose() { }
     }
 
@@ -585,7 +585,7 @@ internal static class Screenshots
         // The counts of each invented report add up to its Total: here 371 + 1 + 2 + 38 = 412.
         yield return new BribeRio.Guard.Core.Storage.ReportEntry("muster2.json", new ScanReport
         {
-            Mode = ScanMode.FullComputer, State = ScanState.Complete,
+            Mode = ScanMode.Full, State = ScanState.Completed,
             StartedUtc = DateTimeOffset.UtcNow.AddDays(-2).AddHours(-3),
             FinishedUtc = DateTimeOffset.UtcNow.AddDays(-2).AddHours(-3).AddMinutes(4),
             Provider = prov, Roots = ["E:\\"],

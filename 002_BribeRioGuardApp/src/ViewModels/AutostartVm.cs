@@ -49,7 +49,7 @@ public sealed class AutostartVm : ObservableObject
     /// <summary>Der wichtigste Befund: Risiken zuerst, dann nach Schwere.</summary>
     public string Reason => Entry.Findings.Count > 0
         ? CoreTexts.RuleTitle(Entry.Findings
-            .OrderByDescending(f => f.Kind == FindingKind.Risk).ThenByDescending(f => f.Severity).First(), Loc.De)
+            .OrderByDescending(f => f.Kind == FindingKind.Suspicious).ThenByDescending(f => f.Severity).First(), Loc.De)
         : "";
 
     /// <summary>Alle Befunde des Eintrags.</summary>

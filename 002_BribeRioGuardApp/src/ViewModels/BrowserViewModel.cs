@@ -127,9 +127,9 @@ public sealed partial class BrowserViewModel : ObservableObject, IPage
     {
         target.Clear();
         // Rows without findings rank as -1, below any finding whose severity casts to zero or
-        // more. Example: A (detected risk, severity 1), B (severity 3), C (none) gives A, B, C.
+        // more. Example: A (suspicious, severity 1), B (severity 3), C (none) gives A, B, C.
         foreach (var r in rows
-                .OrderByDescending(r => r.FindingList.Any(f => f.Kind == FindingKind.DetectedRisk))
+                .OrderByDescending(r => r.FindingList.Any(f => f.Kind == FindingKind.Suspicious))
                 .ThenByDescending(r => r.FindingList.Count > 0 ? (int)r.FindingList.Max(f => f.Severity) : -1)
                 .ThenBy(r => r.Name, StringComparer.CurrentCultureIgnoreCase))
             target.Add(r);
@@ -247,7 +247,7 @@ public sealed partial class BrowserViewModel : ObservableObject, IPage
         var files = Downloads.Where(d => d.Path is not null && System.IO.File.Exists(d.Path)).Select(d => d.Path!)
             .Distinct(System.StringComparer.OrdinalIgnoreCase).ToList();
         if (files.Count > 0)
-            _main.StartScan(ScanMode.SelectedFiles, files);
+            _main.StartScan(ScanMode.Files, files);
     }
 
     [RelayCommand]

@@ -36,11 +36,11 @@ public sealed class ScanItemVm(ScanItemResult item) : ObservableObject
     {
         get
         {
-            // Hint findings come first, then Count findings, then the highest severity. The title
+            // Malware findings come first, then Suspicious ones, then the highest severity. The title
             // of the top finding is followed by how many others there are, so three findings show
             // "title (+2)".
-            var f = Item.Findings.OrderByDescending(f => f.Kind == FindingKind.Hint)
-                .ThenByDescending(f => f.Kind == FindingKind.Count)
+            var f = Item.Findings.OrderByDescending(f => f.Kind == FindingKind.Malware)
+                .ThenByDescending(f => f.Kind == FindingKind.Suspicious)
                 .ThenByDescending(f => f.Severity).FirstOrDefault();
             if (f != null) return CoreTexts.RuleTitle(f, Loc.De) + (Item.Findings.Count > 1 ? $" (+{Item.Findings.Count - 1})" : "");
             // The contained result is shown only when it ranks above this entry's own outcome.
@@ -57,8 +57,8 @@ public sealed class ScanItemVm(ScanItemResult item) : ObservableObject
     /// built on every read.
     /// </summary>
     public IReadOnlyList<FindingVm> Findings => Item.Findings
-        .OrderByDescending(f => f.Kind == FindingKind.Hint)
-        .ThenByDescending(f => f.Kind == FindingKind.Count)
+        .OrderByDescending(f => f.Kind == FindingKind.Malware)
+        .ThenByDescending(f => f.Kind == FindingKind.Suspicious)
         .ThenByDescending(f => f.Severity)
         .Select(f => new FindingVm(f)).ToList();
 
@@ -75,9 +75,9 @@ public sealed class ScanItemVm(ScanItemResult item) : ObservableObject
             if (Item.OpenedWithMailPassword) fact.Add(new Fact(Loc.T("fd.decrypted"), Loc.T("fd.decryptedValue")));
             if (Item.Sha256 != null) fact.Add(new Fact(Loc.T("fd.sha"), Item.Sha256, true));
             fact.Add(new Fact(Loc.T("fd.origin"), CoreTexts.Zone(Item.Zone, de) + (Item.Zone?.HostUrl != null ? " · " + Item.Zone.HostUrl : "")));
-            // The signature row always appears for Pe, Script and Msix, even when there is no
+            // The signature row always appears for Executable, Script and Msi, even when there is no
             // signature. Other kinds show it only when one exists.
-            if (Item.Kind is FileKind.Pe or FileKind.Script or FileKind.Msix
+            if (Item.Kind is FileKind.Executable or FileKind.Script or FileKind.Msi
                 || Item.Signature != null)
                 fact.Add(new Fact(Loc.T("fd.signature"), CoreTexts.Signature(Item.Signature, de)));
             fact.Add(new Fact(Loc.T("fd.provider"), Item.ProviderChecked ? Loc.T("fd.providerChecked") : Loc.T("fd.providerNot")));

@@ -29,11 +29,11 @@ public sealed class FindingVm
     public string Title => _rule?.Title.For(Loc.De) ?? f.RuleId;
     public string KindText => C.Kind(f.Kind, Loc.De);
     /// <summary>
-    /// Every kind other than Detection and Hint, DetectedRisk included, maps to "warn".
+    /// Every kind other than Malware and Hint maps to "warn".
     /// </summary>
     public string State => f.Kind switch
     {
-        FindingKind.Detection => "alert",
+        FindingKind.Malware => "alert",
         FindingKind.Hint => "Hint",
         _ => "warn"
     };

@@ -125,7 +125,7 @@ public sealed partial class OverviewViewModel : ObservableObject, IPage
         var report = _main.LastReport;
         // Only items still isolated count. Restored or deleted entries neither fill the tile nor
         // hide findings below.
-        var quarantine = _main.Quarantine.List().Where(i => i.State == QuarantineState.Isolated).ToList();
+        var quarantine = _main.Quarantine.List().Where(i => i.State == BribeRio.Guard.Core.Quarantine.QuarantineState.Isolated).ToList();
         // Windows paths differ in case between the report and the quarantine, so the match ignores
         // case.
         var isolatedPaths = quarantine.Select(i => i.OriginalPath).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -133,7 +133,7 @@ public sealed partial class OverviewViewModel : ObservableObject, IPage
         // im aktuellen bericht ist die grobe bedrohung, also der vorrang vor der inventur.
         bool StillThere(ScanItemResult i) => i.InnerPath is null
             && !isolatedPaths.Contains(i.Path) && (_main.ScreenshotMode || File.Exists(i.Path));
-        long detected = report?.Items.Count(i => i.Effective == ItemOutcome.Malware && StillThere(i)) ?? 0;
+        long detected = report?.Items.Count(i => i.Effective == ItemOutcome.Detected && StillThere(i)) ?? 0;
         long suspicious = report?.Items.Count(i => i.Effective == ItemOutcome.Suspicious && StillThere(i)) ?? 0;
         var problem = sec?.Items.FirstOrDefault(i => i.Level == StateLevel.Problem);
 
@@ -254,7 +254,7 @@ public sealed partial class OverviewViewModel : ObservableObject, IPage
             // read "Problem" while the banner, having dropped quarantined files, reads all clear.
             ScanState = report.Counts.Detected > 0
                 ? "Problem"
-                : report.Counts.Suspicious > 0 || report.State != BribeRio.Guard.Core.Model.ScanState.Complete
+                : report.Counts.Suspicious > 0 || report.State != BribeRio.Guard.Core.Model.ScanState.Completed
                     ? "Attention"
                     : "Good";
         }
@@ -272,10 +272,10 @@ public sealed partial class OverviewViewModel : ObservableObject, IPage
         WindowsSub = os is not null ? sec!.OsName.Split(" (Build")[0] : "";
         // The worst level wins: Problem, then Attention, then Good, then anything else. For
         // example, os Good with updates Attention gives Attention. With neither item it is
-        // Neutral.
+        // Unknown.
         WindowsState = new[] { os?.Level, updates?.Level }.Where(l => l.HasValue).Select(l => l!.Value)
             .OrderBy(l => l == StateLevel.Problem ? 0 : l == StateLevel.Attention ? 1 : l == StateLevel.Good ? 2 : 3)
-            .FirstOrDefault(StateLevel.Neutral).ToString();
+            .FirstOrDefault(StateLevel.Unknown).ToString();
 
         // The list is rebuilt on every refresh. It holds at most three tips, problems ahead of
         // attention items.
@@ -358,7 +358,7 @@ public sealed partial class OverviewViewModel : ObservableObject, IPage
     {
         var dialog = new OpenFileDialog { Multiselect = true, CheckFileExists = true, Title = Loc.T("ov.file") };
         if (dialog.ShowDialog() == true)
-            _main.StartScan(ScanMode.File, dialog.FileNames);
+            _main.StartScan(ScanMode.Files, dialog.FileNames);
     }
 
     [RelayCommand]
@@ -366,7 +366,7 @@ public sealed partial class OverviewViewModel : ObservableObject, IPage
     {
         var dialog = new OpenFolderDialog { Multiselect = true, Title = Loc.T("ov.folder") };
         if (dialog.ShowDialog() == true)
-            _main.StartScan(ScanMode.Folder, dialog.FolderNames);
+            _main.StartScan(ScanMode.Custom, dialog.FolderNames);
     }
 
     [RelayCommand]

@@ -35,7 +35,7 @@ public sealed class QuarantineItemVm
     /// falls back to the text for its scan outcome.
     /// </summary>
     public string Reason => Item.Findings.Count > 0
-        ? CoreTexts.RuleTitle(Item.Findings.OrderByDescending(f => f.Severity).First().RuleId, Loc.De)
+        ? CoreTexts.RuleTitle(Item.Findings.OrderByDescending(f => f.Severity).First(), Loc.De)
         : CoreTexts.Outcome(Item.Outcome, Loc.De);
 
     public bool IsIsolated => Item.State == QuarantineState.Isolated;

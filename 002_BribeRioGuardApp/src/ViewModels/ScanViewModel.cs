@@ -25,14 +25,14 @@ public sealed partial class ScanViewModel : ObservableObject, IPage
         _main = main;
         // The backing fields are set directly so the change handlers, which save settings, do not
         // run during construction.
-        _scopeAll = main.Settings.Scope == ScanScope.AllObjects;
+        _scopeAll = main.Settings.Scope == ScanScope.AllFiles;
         _gentle = main.Settings.Gentle;
         Profiles = new ObservableCollection<ScanProfileVm>
         {
             new() { Mode = ScanMode.Quick, Icon = "I.Scan", TitleKey = "scan.p.quick", HintKey = "scan.p.quickHint", IsSelected = true },
             new() { Mode = ScanMode.Custom, Icon = "I.Folder", TitleKey = "scan.p.custom", HintKey = "scan.p.customHint" },
-            new() { Mode = ScanMode.RemovableMedia, Icon = "I.Usb", TitleKey = "scan.p.removable", HintKey = "scan.p.removableHint" },
-            new() { Mode = ScanMode.FullFixedDrives, Icon = "I.Hdd", TitleKey = "scan.p.full", HintKey = "scan.p.fullHint" },
+            new() { Mode = ScanMode.Removable, Icon = "I.Usb", TitleKey = "scan.p.removable", HintKey = "scan.p.removableHint" },
+            new() { Mode = ScanMode.Full, Icon = "I.Hdd", TitleKey = "scan.p.full", HintKey = "scan.p.fullHint" },
         };
         Loc.Instance.LanguageChanged += () =>
         {
@@ -97,7 +97,7 @@ public sealed partial class ScanViewModel : ObservableObject, IPage
 
     partial void OnScopeAllChanged(bool value)
     {
-        _main.Settings.Scope = value ? ScanScope.AllObjects : ScanScope.ExecutableContent;
+        _main.Settings.Scope = value ? ScanScope.AllFiles : ScanScope.RiskFormats;
         _main.Data.SaveSettings(_main.Settings);
     }
 
@@ -168,7 +168,7 @@ public sealed partial class ScanViewModel : ObservableObject, IPage
         // disabled and says so.
         if (!_main.ScreenshotMode)
         {
-            var rem = Profiles.First(p => p.Mode == ScanMode.RemovableMedia);
+            var rem = Profiles.First(p => p.Mode == ScanMode.Removable);
             rem.IsEnabled = RemovableRoots().Count > 0;
             if (!rem.IsEnabled) rem.Last = Loc.T("scan.p.noRemovable");
         }
@@ -236,13 +236,13 @@ public sealed partial class ScanViewModel : ObservableObject, IPage
             case ScanMode.Custom:
                 ChooseFolders();
                 break;
-            case ScanMode.RemovableMedia:
+            case ScanMode.Removable:
                 var removable = RemovableRoots();
-                if (removable.Count > 0) Start(ScanMode.RemovableMedia, removable);
+                if (removable.Count > 0) Start(ScanMode.Removable, removable);
                 else _main.ShowToast(Loc.T("scan.p.noRemovable"));
                 break;
-            case ScanMode.FullFixedDrives:
-                Start(ScanMode.FullFixedDrives, FixedRoots());
+            case ScanMode.Full:
+                Start(ScanMode.Full, FixedRoots());
                 break;
         }
     }
@@ -311,7 +311,7 @@ public sealed partial class ScanViewModel : ObservableObject, IPage
                     Limits = settings.Limits, Gentle = settings.Gentle,
                     Exclusions = new[] { data.Root },
                 };
-                var scanner = new FileScanner(provider, defenderNames: DefenderNames.ForProvider(provider));
+                var scanner = new FileScanner(provider, threatNames: DefenderNames.ForProvider(provider));
                 tcs.SetResult(scanner.Run(options, progress, pause, ct));
             }
             catch (OperationCanceledException)

@@ -1,7 +1,6 @@
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using BribeRio.Guard.Core.Services;
 
 namespace BribeRio.Guard.App.ViewModels;
 

@@ -207,9 +207,9 @@ public sealed partial class SystemViewModel : ObservableObject, IPage
             BaselineText = Loc.T("sys.baselineNone");
             return;
         }
-        // These count Added entries, Changed entries, and baseline entries that are no longer
+        // These count New entries, Changed entries, and baseline entries that are no longer
         // present.
-        var changed = _all.Count(a => a.Change == AutostartBaseline.Change.Added);
+        var changed = _all.Count(a => a.Change == AutostartBaseline.Change.New);
         var changedLoc = _all.Count(a => a.Change == AutostartBaseline.Change.Changed);
         var removed = b.Removed(CachedAutostarts).Count;
         BaselineText = Loc.F("sys.baselineFrom", Fmt.When(b.TakenUtc), changed, changedLoc, removed);
@@ -252,7 +252,7 @@ public sealed partial class SystemViewModel : ObservableObject, IPage
         var path = Selected?.Entry.FilePath;
         // The scan starts only for a path that exists now. Otherwise the command does nothing.
         if (path is not null && File.Exists(path))
-            _main.StartScan(ScanMode.File, [path]);
+            _main.StartScan(ScanMode.Files, [path]);
     }
 
     [RelayCommand]
