@@ -36,9 +36,9 @@ public sealed class ScanItemVm(ScanItemResult item) : ObservableObject
     {
         get
         {
-            // Malware findings come first, then Suspicious ones, then the highest severity. The title
-            // of the top finding is followed by how many others there are, so three findings show
-            // "title (+2)".
+            // Malware findings come first, then Suspicious ones, then the highest severity. The
+            // title of the top finding is followed by how many others there are, so three findings
+            // show "title (+2)".
             var f = Item.Findings.OrderByDescending(f => f.Kind == FindingKind.Malware)
                 .ThenByDescending(f => f.Kind == FindingKind.Suspicious)
                 .ThenByDescending(f => f.Severity).FirstOrDefault();
@@ -75,8 +75,8 @@ public sealed class ScanItemVm(ScanItemResult item) : ObservableObject
             if (Item.OpenedWithMailPassword) fact.Add(new Fact(Loc.T("fd.decrypted"), Loc.T("fd.decryptedValue")));
             if (Item.Sha256 != null) fact.Add(new Fact(Loc.T("fd.sha"), Item.Sha256, true));
             fact.Add(new Fact(Loc.T("fd.origin"), CoreTexts.Zone(Item.Zone, de) + (Item.Zone?.HostUrl != null ? " · " + Item.Zone.HostUrl : "")));
-            // The signature row always appears for Executable, Script and Msi, even when there is no
-            // signature. Other kinds show it only when one exists.
+            // The signature row always appears for Executable, Script and Msi, even when there is
+            // no signature. Other kinds show it only when one exists.
             if (Item.Kind is FileKind.Executable or FileKind.Script or FileKind.Msi
                 || Item.Signature != null)
                 fact.Add(new Fact(Loc.T("fd.signature"), CoreTexts.Signature(Item.Signature, de)));
