@@ -17,6 +17,11 @@ public sealed partial class ToolsViewModel : ObservableObject, IPage
     public ToolsViewModel(MainViewModel main)
     {
         _main = main;
+        // The security snapshot arrives in the background, so the state tile follows it.
+        main.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(MainViewModel.Security)) Refresh();
+        };
         // The tile texts are fixed copies, so a language switch builds the tiles again.
         Loc.Instance.LanguageChanged += Refresh;
     }
