@@ -4,7 +4,6 @@ using BribeRio.Guard.Core.Model;
 using BribeRio.Guard.Core.Rules;
 using BribeRio.Guard.Core.Trust;
 using System.Text.RegularExpressions;
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("BribeRioGuard.Core.Tests")]
 namespace BribeRio.Guard.Core.Inventory;
 /// Windows autostart inventory: Run keys, Startup folder (incl. .lnk targets),
 /// RunOnce, services (autostart only), scheduled tasks, WMI event consumers, IFEO
