@@ -9,9 +9,9 @@ public class ContentTests
 {
     // The sample mail of the App's screenshot mode (Screenshots.SampleMail): a WinZip-AES ZIP
     // whose password stands in the text.
-    private const string SampleZipBase64 = "UEsDBBQACQBjAHZfiV0AAAAAAAAAAAAAAAATACsAUmVjaG51bmctMjAyNi0xMi5qc3V4CwABBAAAAAAEAAAAAAGZBwABAEFFAwgAVVQNAAegNBlroDQZa6A0GWtoqkEyNbfteH+hb/miTqr1MEeNG+6Spta0DPnbldAqgwOaqSKmJvKHookAsKMR1cDUQbxCzvJu6V6hjVdOmJodw1BLBwjtFJbUQQAAACMAAABQSwECFAMUAAkAYwB2X4ld7RSW1EEAAAAjAAAAEwAjAAAAAAAAAAAAtoEAAAAAUmVjaG51bmctMjAyNi0xMi5qc3V4CwABBAAAAAAEAAAAAAGZBwABAEFFAwgAVVQFAAGgNBlrUEsFBgAAAAABAAEAZAAAAK0AAAAAAA==";
+    internal const string SampleZipBase64 = "UEsDBBQACQBjAHZfiV0AAAAAAAAAAAAAAAATACsAUmVjaG51bmctMjAyNi0xMi5qc3V4CwABBAAAAAAEAAAAAAGZBwABAEFFAwgAVVQNAAegNBlroDQZa6A0GWtoqkEyNbfteH+hb/miTqr1MEeNG+6Spta0DPnbldAqgwOaqSKmJvKHookAsKMR1cDUQbxCzvJu6V6hjVdOmJodw1BLBwjtFJbUQQAAACMAAABQSwECFAMUAAkAYwB2X4ld7RSW1EEAAAAjAAAAEwAjAAAAAAAAAAAAtoEAAAAAUmVjaG51bmctMjAyNi0xMi5qc3V4CwABBAAAAAAEAAAAAAGZBwABAEFFAwgAVVQFAAGgNBlrUEsFBgAAAAABAAEAZAAAAK0AAAAAAA==";
 
-    private static string SampleMail() =>
+    internal static string SampleMail() =>
         "From: Beispiel Versand GmbH <rechnung@beispiel.invalid>\r\n" +
         "To: max.muster@beispiel.invalid\r\n" +
         "Subject: Rechnung Dezember\r\n" +

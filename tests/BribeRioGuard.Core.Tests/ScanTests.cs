@@ -38,7 +38,7 @@ public sealed class ScanTests : IDisposable
         Write("Formular.pdf", "%PDF-1.6\n1 0 obj<</Type/Catalog/OpenAction 2 0 R>>endobj\n2 0 obj<</S/JavaScript/JS(app.alert(1);)>>endobj\n%%EOF"u8.ToArray());
         Write("Rechnung.pdf", PeStub());
         Write("Angebot.lnk", Lnk("powershell.exe", "-w hidden -enc SQBFAFgAIAAoAE4AZQB3AC0ATwBiAGoAZQBjAHQAKQA="));
-        Write("Rechnung_Dezember.eml", Encoding.ASCII.GetBytes(SampleMail));
+        Write("Rechnung_Dezember.eml", Encoding.ASCII.GetBytes(ContentTests.SampleMail()));
         Write("Notiz.txt", "Einkaufsliste: Brot, Milch\n"u8.ToArray());
         var progress = new List<ScanProgress>();
         using var amsi = new AmsiScanner("BribeRio Guard");
@@ -182,26 +182,6 @@ public sealed class ScanTests : IDisposable
     }
 
     // ---- sample files as App/Screenshots.cs builds them ----------------------
-
-    private const string SampleZipBase64 = "UEsDBBQACQBjAHZfiV0AAAAAAAAAAAAAAAATACsAUmVjaG51bmctMjAyNi0xMi5qc3V4CwABBAAAAAAEAAAAAAGZBwABAEFFAwgAVVQNAAegNBlroDQZa6A0GWtoqkEyNbfteH+hb/miTqr1MEeNG+6Spta0DPnbldAqgwOaqSKmJvKHookAsKMR1cDUQbxCzvJu6V6hjVdOmJodw1BLBwjtFJbUQQAAACMAAABQSwECFAMUAAkAYwB2X4ld7RSW1EEAAAAjAAAAEwAjAAAAAAAAAAAAtoEAAAAAUmVjaG51bmctMjAyNi0xMi5qc3V4CwABBAAAAAAEAAAAAAGZBwABAEFFAwgAVVQFAAGgNBlrUEsFBgAAAAABAAEAZAAAAK0AAAAAAA==";
-
-    private const string SampleMail =
-        "From: Beispiel Versand GmbH <rechnung@beispiel.invalid>\r\n" +
-        "To: max.muster@beispiel.invalid\r\n" +
-        "Subject: Rechnung Dezember\r\n" +
-        "Date: Wed, 09 Dec 2026 09:12:00 +0100\r\n" +
-        "Message-ID: <muster-1@beispiel.invalid>\r\n" +
-        "MIME-Version: 1.0\r\n" +
-        "Content-Type: multipart/mixed; boundary=\"MUSTER\"\r\n\r\n" +
-        "--MUSTER\r\n" +
-        "Content-Type: text/plain; charset=utf-8\r\n\r\n" +
-        "Guten Tag,\r\nanbei die Rechnung fuer Dezember. Das Archiv ist geschuetzt, das Passwort lautet: Rech2026\r\n\r\n" +
-        "--MUSTER\r\n" +
-        "Content-Type: application/zip\r\n" +
-        "Content-Disposition: attachment; filename=\"Rechnung_Dezember.zip\"\r\n" +
-        "Content-Transfer-Encoding: base64\r\n\r\n" +
-        SampleZipBase64 + "\r\n" +
-        "--MUSTER--\r\n";
 
     /// <summary>"MZ", the header offset 128 at byte 60 and "PE\0\0" at 128.</summary>
     private static byte[] PeStub()
