@@ -169,6 +169,16 @@ public class ContentTests
         Assert.Equal([expected], codes);
     }
 
+    [Fact]
+    public void LooksLikeMailLeavesOutTheHeaderLineCutOffAtTheEndOfTheHead()
+    {
+        // A header block longer than the 16 KB read: the cut falls inside the name "Received".
+        var head = "From: a@example.invalid\r\nDate: Wed, 09 Dec 2026 09:12:00 +0100\r\n";
+        head += "X-Pad: " + new string('a', 16 * 1024 - 4 - head.Length - 9) + "\r\nReceived: from x\r\n\r\nText";
+
+        Assert.True(MailInspector.LooksLikeMail(Encoding.ASCII.GetBytes(head)));
+    }
+
     [Theory]
     [InlineData("Das Passwort lautet: „Rech2026“.", "Rech2026")]
     [InlineData("Kennwort für das Archiv:\r\n  x7-Q!z", "x7-Q!z")]

@@ -25,13 +25,15 @@ public static partial class MailInspector
         var text = Encoding.Latin1.GetString(head[..Math.Min(head.Length, 16 * 1024)]);
         int known = 0;
         bool anchor = false;
-        foreach (var raw in text.Split('\n'))
+        var lines = text.Split('\n');
+        for (var i = 0; i < lines.Length; i++)
         {
-            var line = raw.TrimEnd('\r');
+            var line = lines[i].TrimEnd('\r');
             if (line.Length == 0) break;
             if (line[0] is ' ' or '\t') continue;
             var colon = line.IndexOf(':');
-            if (colon <= 0 || line.AsSpan(0, colon).ContainsAny(" \t")) return false;
+            // The last line has no line end when the head cut it off; it is not judged then.
+            if (colon <= 0 || line.AsSpan(0, colon).ContainsAny(" \t")) { if (i == lines.Length - 1) break; return false; }
             var name = line[..colon].ToLowerInvariant();
             if (Array.IndexOf(MailHeaders, name) < 0) continue;
             known++;
