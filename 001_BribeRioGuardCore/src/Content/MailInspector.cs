@@ -52,27 +52,16 @@ public static partial class MailInspector
     public static MailMessage Parse(byte[] content, long maxAttachmentBytes, int maxAttachments, int maxDepth)
     {
         var msg = new MailMessage();
-        try
+        // The MIME path of the reader never touches the compound file or its storages. What was
+        // read before a failure is kept.
+        MsgInspector.Section(msg, "MAIL_BOUNDARY", () => MsgInspector.ReadMime(new MsgInspector.Reader
         {
-            // The MIME path of the reader never touches the compound file or its storages.
-            MsgInspector.ReadMime(new MsgInspector.Reader
-            {
-                Cf = null!,
-                MaxAttachmentBytes = maxAttachmentBytes,
-                MaxAttachments = maxAttachments,
-                MaxDepth = maxDepth,
-                Children = [],
-            }, content, msg, 0, 0, messageHeaders: true);
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
-        catch (Exception)
-        {
-            // What was read so far is kept.
-            msg.Unchecked.Add(new UncheckedPart(UncheckedReason.ParserFailed, "MAIL_BOUNDARY"));
-        }
+            Cf = null!,
+            MaxAttachmentBytes = maxAttachmentBytes,
+            MaxAttachments = maxAttachments,
+            MaxDepth = maxDepth,
+            Children = [],
+        }, content, msg, 0, 0, messageHeaders: true));
         Translate(msg);
         return msg;
     }

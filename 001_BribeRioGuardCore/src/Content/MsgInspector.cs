@@ -352,7 +352,7 @@ public static partial class MsgInspector
     }
 
     // Each section is read on its own, a broken one costs that section only.
-    private static void Section(MailMessage msg, string where, Action action)
+    internal static void Section(MailMessage msg, string where, Action action)
     {
         try
         {
