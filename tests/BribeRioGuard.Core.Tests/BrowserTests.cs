@@ -81,6 +81,15 @@ public sealed class BrowserTests : IDisposable
     }
 
     [Fact]
+    public void IsUnusual_knows_search_engines_only_by_their_own_domain()
+    {
+        Assert.False(Browsers.IsUnusual("https://www.google.de/"));
+        Assert.False(Browsers.IsUnusual("https://de.search.yahoo.com/search?p={searchTerms}"));
+        Assert.True(Browsers.IsUnusual("https://notgoogle.example.net/"));
+        Assert.True(Browsers.IsUnusual("https://www.mybing.com/"));
+    }
+
+    [Fact]
     public void ReadSettings_reads_firefox_proxy_from_prefs_js_and_notifications_from_permissions_sqlite()
     {
         Write("prefs.js", """

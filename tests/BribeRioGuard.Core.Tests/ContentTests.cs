@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.Text;
 using BribeRio.Guard.Core.Content;
 using BribeRio.Guard.Core.Inspection;
+using BribeRio.Guard.Core.Model;
 
 namespace BribeRio.Guard.Core.Tests;
 
@@ -257,7 +258,116 @@ public class ContentTests
         Assert.Contains(packed, h => h.StartsWith("high-entropy windows"));
     }
 
+    [Fact]
+    public void MzHeaderWithPeOffsetNearIntMaxIsNoExecutable()
+    {
+        var head = new byte[256];
+        "MZ"u8.CopyTo(head);
+        BinaryPrimitives.WriteInt32LittleEndian(head.AsSpan(60), int.MaxValue - 2);
+
+        Assert.NotEqual(FileKind.Executable, FileSniffer.Detect(head, "daten.bin"));
+    }
+
+    [Fact]
+    public void MsgAttachmentsAreInlineOnlyWithTheirFlag()
+    {
+        static byte[] Props(int header, params (uint Tag, int Value)[] props) =>
+            [.. new byte[header], .. props.SelectMany(p => BitConverter.GetBytes((ulong)p.Tag).Concat(BitConverter.GetBytes((ulong)p.Value)))];
+        const string a0 = "__attach_version1.0_#00000000/", a1 = "__attach_version1.0_#00000001/";
+        var cf = new CompoundFile(Cfb(
+            ("__properties_version1.0", Props(32)),
+            ("__substg1.0_0037001F", Encoding.Unicode.GetBytes("Rechnung")),
+            (a0 + "__properties_version1.0", Props(8, (0x37050003, 1))),
+            (a0 + "__substg1.0_3707001F", Encoding.Unicode.GetBytes("Rechnung.pdf")),
+            (a0 + "__substg1.0_37010102", "%PDF-1.4"u8.ToArray()),
+            (a1 + "__properties_version1.0", Props(8, (0x37050003, 1), (0x37140003, 4))),
+            (a1 + "__substg1.0_3707001F", Encoding.Unicode.GetBytes("logo.png")),
+            (a1 + "__substg1.0_37010102", [0x89, .. "PNG"u8])));
+
+        var msg = MsgInspector.Parse(cf, 1 << 20, 10);
+
+        Assert.True(MsgInspector.IsMsg(cf));
+        Assert.Equal("Rechnung", msg.Subject);
+        Assert.Equal([("Rechnung.pdf", false), ("logo.png", true)], msg.Attachments.Select(a => (a.Name, a.Inline)));
+    }
+
+    [Fact]
+    public void PdfStreamWithADirectLengthNearIntMaxIsReadUpToEndstream()
+    {
+        var pdf = "%PDF-1.4\n1 0 obj\n<</Length 2147483640>>\nstream\nabc\nendstream\nendobj\n" +
+                  "2 0 obj\n<</S/URI/URI(https://beispiel.example/a)>>\nendobj\n%%EOF";
+
+        var report = PdfInspector.Inspect(Encoding.Latin1.GetBytes(pdf));
+
+        Assert.Equal(["https://beispiel.example/a"], report.Links);
+    }
+
+    [Fact]
+    public void PdfPageEventActionInItsOwnObjectIsAnAutomaticLink()
+    {
+        var pdf = "%PDF-1.4\n1 0 obj\n<</Type/Page/AA<</O 2 0 R>>>>\nendobj\n" +
+                  "2 0 obj\n<</S/URI/URI(https://beispiel.example/los)>>\nendobj\n%%EOF";
+
+        var report = PdfInspector.Inspect(Encoding.Latin1.GetBytes(pdf));
+
+        Assert.Contains(report.Evidence, e => e.Code == "PDF_URI_AUTO" && e.Detail.Contains("beispiel.example/los"));
+    }
+
     // ---- test data builders ----
+
+    /// <summary>A version 3 compound file with no mini stream (cutoff 0): sector 0 the FAT, then
+    /// the directory, then each stream in whole sectors. Storages come from the "/" paths.</summary>
+    private static byte[] Cfb(params (string Path, byte[] Data)[] streams)
+    {
+        var names = new List<string> { "" };
+        foreach (var (path, _) in streams)
+            for (var i = path.IndexOf('/'); i >= 0; i = path.IndexOf('/', i + 1))
+                if (!names.Contains(path[..i])) names.Add(path[..i]);
+        var storages = names.Count;
+        names.AddRange(streams.Select(s => s.Path));
+        var dirSectors = (names.Count + 3) / 4;
+        var fat = new List<uint> { 0xFFFFFFFD };
+        for (var i = 1; i <= dirSectors; i++) fat.Add(i == dirSectors ? 0xFFFFFFFE : (uint)i + 1);
+        var starts = new List<uint>();
+        foreach (var (_, data) in streams)
+        {
+            var n = (data.Length + 511) / 512;
+            starts.Add((uint)fat.Count);
+            for (var i = 1; i <= n; i++) fat.Add(i == n ? 0xFFFFFFFE : (uint)fat.Count + 1);
+        }
+        var file = new byte[512 * (1 + fat.Count)];
+        new byte[] { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1 }.CopyTo(file, 0);
+        BinaryPrimitives.WriteUInt16LittleEndian(file.AsSpan(26), 3);
+        BinaryPrimitives.WriteUInt16LittleEndian(file.AsSpan(28), 0xFFFE);
+        BinaryPrimitives.WriteUInt16LittleEndian(file.AsSpan(30), 9);
+        BinaryPrimitives.WriteUInt16LittleEndian(file.AsSpan(32), 6);
+        BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(44), 1);
+        BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(48), 1);
+        BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(60), 0xFFFFFFFE);
+        BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(68), 0xFFFFFFFE);
+        file.AsSpan(76, 436).Fill(0xFF);
+        BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(76), 0);
+        for (var i = 0; i < fat.Count; i++) BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(512 + i * 4), fat[i]);
+        string Parent(string p) => p.LastIndexOf('/') is var i and >= 0 ? p[..i] : "";
+        for (var e = 0; e < names.Count; e++)
+        {
+            var d = file.AsSpan(1024 + e * 128, 128);
+            var name = e == 0 ? "Root Entry" : names[e][(names[e].LastIndexOf('/') + 1)..];
+            Encoding.Unicode.GetBytes(name).CopyTo(d);
+            BinaryPrimitives.WriteUInt16LittleEndian(d[64..], (ushort)(name.Length * 2 + 2));
+            d[66] = (byte)(e == 0 ? 5 : e < storages ? 1 : 2);
+            // Siblings are chained through Right; the first child hangs off its storage.
+            var next = names.FindIndex(e + 1, n => e > 0 && Parent(n) == Parent(names[e]));
+            var child = names.FindIndex(n => n.Length > 0 && e < storages && Parent(n) == names[e]);
+            BinaryPrimitives.WriteUInt32LittleEndian(d[68..], 0xFFFFFFFF);
+            BinaryPrimitives.WriteUInt32LittleEndian(d[72..], next < 0 ? 0xFFFFFFFF : (uint)next);
+            BinaryPrimitives.WriteUInt32LittleEndian(d[76..], child < 0 ? 0xFFFFFFFF : (uint)child);
+            BinaryPrimitives.WriteUInt32LittleEndian(d[116..], e < storages ? 0xFFFFFFFE : starts[e - storages]);
+            BinaryPrimitives.WriteUInt32LittleEndian(d[120..], e < storages ? 0 : (uint)streams[e - storages].Data.Length);
+        }
+        for (var s = 0; s < streams.Length; s++) streams[s].Data.CopyTo(file, 512 * (1 + (int)starts[s]));
+        return file;
+    }
 
     private static byte[] ZipCryptoZip(string name, byte[] plain, string password, ushort flags, uint crcDamage)
     {

@@ -23,9 +23,10 @@ public sealed class ScanTests : IDisposable
     }
 
     private ScanReport Run(IContentScanner provider, Func<string, IReadOnlyList<ThreatName>>? threatNames = null,
-        IProgress<ScanProgress>? progress = null, PauseGate? pause = null, CancellationToken ct = default) =>
+        IProgress<ScanProgress>? progress = null, PauseGate? pause = null, CancellationToken ct = default,
+        ScanLimits? limits = null) =>
         new FileScanner(provider, threatNames: threatNames)
-            .Run(new ScanOptions { Mode = ScanMode.Custom, Roots = [_dir] }, progress, pause, ct);
+            .Run(new ScanOptions { Mode = ScanMode.Custom, Roots = [_dir], Limits = limits ?? new() }, progress, pause, ct);
 
     private static ScanItemResult Item(ScanReport report, string name, string? inner = null) =>
         report.Items.Single(i => Path.GetFileName(i.Path) == name && i.InnerPath == inner);
@@ -130,6 +131,31 @@ public sealed class ScanTests : IDisposable
         Assert.Equal(3, report.NotReached);
         Assert.Equal(0, report.Counts.Total);
         Assert.NotNull(report.FinishedUtc);
+    }
+
+    [Fact]
+    public void Run_DamagedZipAboveTheContentLimit_IsDamagedAndTheScanGoesOn()
+    {
+        Write("Archiv.zip", [.. "PK\x03\x04"u8, .. new byte[300]]);
+        Write("b.js", "var a = 1;"u8.ToArray());
+
+        var report = Run(new TestScanner(false), limits: new ScanLimits { MaxContentBytes = 100 });
+
+        Assert.Equal(ScanState.Completed, report.State);
+        Assert.Contains(Item(report, "Archiv.zip").Unchecked, u => u.Reason == UncheckedReason.Damaged);
+    }
+
+    [Fact]
+    public void Run_ContainedPartsBeyondTheItemCap_MarkTheReportTruncated()
+    {
+        using (var zip = new System.IO.Compression.ZipArchive(File.Create(Path.Combine(_dir, "Paket.zip")), System.IO.Compression.ZipArchiveMode.Create))
+            foreach (var name in new[] { "a.js", "b.js" })
+                using (var w = new StreamWriter(zip.CreateEntry(name).Open())) { w.Write("var a = 1;"); }
+
+        var report = Run(new TestScanner(true), limits: new ScanLimits { MaxReportItems = 2 });
+
+        Assert.Equal(2, report.Items.Count);
+        Assert.Contains("REPORT_TRUNCATED", report.Limits);
     }
 
     [Theory]

@@ -408,7 +408,10 @@ public static partial class Browsers
         // An empty host and the browser's own pages are never unusual.
         if (host.Length == 0 || host == "newtab" || host == "about" || url.StartsWith("about:", StringComparison.OrdinalIgnoreCase) || url.StartsWith("chrome://", StringComparison.OrdinalIgnoreCase) || url.StartsWith("edge://", StringComparison.OrdinalIgnoreCase))
             return false;
-        return !KnownSearch.Any(k => host.Contains(k, StringComparison.Ordinal));
+        // A fragment ending in a dot ("google.") starts a label; any other is the domain itself or its parent.
+        return !KnownSearch.Any(k => k.EndsWith('.')
+            ? host.StartsWith(k, StringComparison.Ordinal) || host.Contains("." + k, StringComparison.Ordinal)
+            : host == k || host.EndsWith("." + k, StringComparison.Ordinal));
     }
 
     // -- Managed browsers (machine-wide and per-user policies) ------

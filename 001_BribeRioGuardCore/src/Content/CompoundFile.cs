@@ -94,6 +94,12 @@ public sealed class CompoundFile
         for (var n = 0; n < difatSecs && difat is not EndOfChain and not FreeSect && n <= SectorCount && fatSectors.Count < fatSecs; n++)
         {
             var sector = Sector(difat);
+            // Only stream data may end in a short final sector; a DIFAT or FAT sector must be whole.
+            if (sector.Length < _sectorSize)
+            {
+                throw new InvalidDataException("CFB_SECTOR");
+            }
+
             var count = _sectorSize / 4 - 1;
             for (var i = 0; i < count && fatSectors.Count < fatSecs; i++)
             {
@@ -112,6 +118,11 @@ public sealed class CompoundFile
         for (var f = 0; f < fatSectors.Count; f++)
         {
             var sector = Sector(fatSectors[f]);
+            if (sector.Length < _sectorSize)
+            {
+                throw new InvalidDataException("CFB_SECTOR");
+            }
+
             for (var i = 0; i < _sectorSize / 4; i++)
             {
                 _fat[f * (_sectorSize / 4) + i] = BinaryPrimitives.ReadUInt32LittleEndian(sector[(i * 4)..]);

@@ -233,7 +233,7 @@ public static class FileSniffer
 
         // Example: an offset of 0x80 needs a head of at least 132 bytes.
         var peOffset = BitConverter.ToInt32(head.Slice(60, 4));
-        return peOffset > 0 && peOffset + 4 <= head.Length && head.Slice(peOffset, 4).SequenceEqual("PE\0\0"u8);
+        return peOffset > 0 && peOffset <= head.Length - 4 && head.Slice(peOffset, 4).SequenceEqual("PE\0\0"u8);
     }
 
     private static bool IsRiff(ReadOnlySpan<byte> head, ReadOnlySpan<byte> form) =>

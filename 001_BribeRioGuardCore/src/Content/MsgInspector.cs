@@ -1329,7 +1329,7 @@ public static partial class MsgInspector
         var mime = Clean(Text(r, bag, PidAttachMimeTag, msg));
         var inline = !string.IsNullOrWhiteSpace(Text(r, bag, PidAttachContentId, msg))
             && Bool(bag, PidAttachmentHidden)
-            || ((Int(bag, PidAttachFlags) & 4) != 0);
+            || (((Int(bag, PidAttachFlags) ?? 0) & 4) != 0);
 
         // Attachment data as a binary stream or an object storage.
         CompoundFile.Entry? data = bag.Variable.TryGetValue(Tag(PidAttachData, PtBinary), out var binary) && binary.IsStream
@@ -1497,7 +1497,7 @@ public static partial class MsgInspector
         // The path is preferred over the label, and only its file name part is used. "Paket"
         // remains when nothing is left.
         var candidate = path.Length > 0 ? path : label;
-        var name = Clean(Path.GetFileName(candidate.Replace('/', '\\'))) ?? "Paket";
+        var name = Clean(Path.GetFileName(candidate.Replace('\\', '/'))) ?? "Paket";
         if (size > r.MaxAttachmentBytes)
         {
             msg.Unchecked.Add(new UncheckedPart(UncheckedReason.TooLarge, "MSG_ATTACH_SIZE:" + name));

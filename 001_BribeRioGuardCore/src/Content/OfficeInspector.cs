@@ -270,7 +270,7 @@ public static partial class OfficeInspector
 
         // The file name wins; the label is used only when the file name is null or blank.
         string? chosen = !string.IsNullOrWhiteSpace(file) ? file : display;
-        return chosen is null ? null : Path.GetFileName(chosen.Replace('/', '\\'));
+        return chosen is null ? null : Path.GetFileName(chosen.Replace('\\', '/'));
     }
 
     private static string? ReadZ(byte[] data, ref int pos)

@@ -63,7 +63,7 @@ internal sealed partial class PdfDocument
                 var len = DirectLength(dict);
                 // A direct length is trusted only if "endstream" follows it. Otherwise the data is
                 // read up to the keyword, which also covers indirect lengths.
-                if (len >= 0 && dataStart + len <= text.Length && EndStreamFollows(text, dataStart + len))
+                if (len >= 0 && len <= text.Length - dataStart && EndStreamFollows(text, dataStart + len))
                 {
                     obj.StreamLength = len;
                 }

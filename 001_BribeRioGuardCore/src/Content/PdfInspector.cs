@@ -300,13 +300,22 @@ namespace BribeRio.Guard.Core.Content
         }
 
         /// <summary>URI opened automatically (/OpenAction or an /AA event) - direct or via a
-        /// referenced action object.</summary>
+        /// referenced action object, also one that an /AA event references.</summary>
         private static string AutoUri(PdfDocument doc, string t)
         {
             foreach (Match action in AutoActionRegex().Matches(t))
             {
                 var dict = action.Groups["inline"].Success ? action.Groups["inline"].Value
                     : int.TryParse(action.Groups["ref"].Value, out var num) && doc.Objects.TryGetValue(num, out var o) ? Normalize(o.Text) : "";
+                // The events of an /AA dictionary may name their actions as separate objects,
+                // which are read with it.
+                if (action.Value.StartsWith("/AA", StringComparison.Ordinal))
+                {
+                    foreach (Match re in Regex.Matches(dict, @"(\d+)\s+\d+\s+R\b", RegexOptions.None, TimeSpan.FromSeconds(1)))
+                    {
+                        dict += int.TryParse(re.Groups[1].Value, out var n) && doc.Objects.TryGetValue(n, out var a) ? " " + Normalize(a.Text) : "";
+                    }
+                }
                 // Only actions of subtype /URI are considered, and the first http-prefixed /URI
                 // string in them is returned.
                 if (!UriActionRegex().IsMatch(dict))

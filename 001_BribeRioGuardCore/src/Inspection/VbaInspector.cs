@@ -36,7 +36,7 @@ public static partial class VbaInspector
             hits.Add("auto-execution trigger (AutoOpen/Document_Open/etc.)");
 
         // CVE-2026-21509 indicator: multiple VBA0-prefixed variables + CreateObject with internet-shell GUIDs.
-        int suspiciousCount = CountMatches(text, @"(?i)\bdim\s+\w*vba0\b|\bvba0\w*\s*=")
+        int suspiciousCount = CountMatches(text, @"(?i)\bdim\s+vba0\w*|\bvba0\w*\s*=")
             + CountMatches(text, @"(?i)\bCreateObject\s*\(\s*""(?:\{[0-9A-Fa-f\-]+\})|WScript\.Shell|MSXML2\.XMLHTTP");
         // A single match from either pattern is enough to add this finding.
         if (suspiciousCount > 0)

@@ -211,37 +211,43 @@ public sealed partial class AutostartCollector
             if (root == null) return;
             foreach (var sub in root.GetSubKeyNames())
             {
-                using var k = root.OpenSubKey(sub);
-                if (k == null) continue;
-                var start = k.GetValue("Start") is int s ? s : -1;        // 2=auto, 3=manual, 4=disabled
-                var type = k.GetValue("Type") is int t ? t : 0;            // 16/32 = service process, 1/2 = driver
-                // Type bits 0x10 and 0x20 mark services running in their own or a shared process.
-                // Drivers (1, 2) fail the mask, e.g. 0x110 & 0x30 = 0x10 passes but 0x1 & 0x30 = 0
-                // is skipped. A missing Start value (-1) is also skipped.
-                if (start != 2 || (type & 0x30) == 0) continue;            // only autostart Win32 services
-                // The raw, unexpanded ImagePath is kept for display. ExpandPath and ResolveCommand
-                // expand it when resolving.
-                var image = k.GetValue("ImagePath", "", RegistryValueOptions.DoNotExpandEnvironmentNames) as string ?? "";
-                string? svcDll = null;
-                // For services hosted through ServiceDll, the DLL is what gets resolved and
-                // verified, not the shared host named in ImagePath.
-                using (var p = k.OpenSubKey("Parameters"))
-                    svcDll = p?.GetValue("ServiceDll", null, RegistryValueOptions.DoNotExpandEnvironmentNames) as string;
-                var display = k.GetValue("DisplayName") as string ?? sub;
-                // A DisplayName starting with @ is an indirect resource reference, so the service
-                // key name is shown instead.
-                if (display.StartsWith('@')) display = sub;
-                list.Add(new AutostartEntry
+                try
                 {
-                    Id = $"{AutostartSource.Service}|{sub}",
-                    Source = AutostartSource.Service,
-                    Location = "HKLM\\" + path + "\\" + sub,
-                    Name = display,
-                    Command = image + (svcDll != null ? "  (" + svcDll + ")" : ""),
-                    Machine = true,
-                    RunAs = k.GetValue("ObjectName") as string,
-                    FilePath = svcDll != null ? ExpandPath(svcDll) : ResolveCommand(image)
-                });
+                    using var k = root.OpenSubKey(sub);
+                    if (k == null) continue;
+                    var start = k.GetValue("Start") is int s ? s : -1;        // 2=auto, 3=manual, 4=disabled
+                    var type = k.GetValue("Type") is int t ? t : 0;            // 16/32 = service process, 1/2 = driver
+                    // Type bits 0x10 and 0x20 mark services running in their own or a shared process.
+                    // Drivers (1, 2) fail the mask, e.g. 0x110 & 0x30 = 0x10 passes but 0x1 & 0x30 = 0
+                    // is skipped. A missing Start value (-1) is also skipped.
+                    if (start != 2 || (type & 0x30) == 0) continue;            // only autostart Win32 services
+                    // The raw, unexpanded ImagePath is kept for display. ExpandPath and ResolveCommand
+                    // expand it when resolving.
+                    var image = k.GetValue("ImagePath", "", RegistryValueOptions.DoNotExpandEnvironmentNames) as string ?? "";
+                    string? svcDll = null;
+                    // For services hosted through ServiceDll, the DLL is what gets resolved and
+                    // verified, not the shared host named in ImagePath.
+                    using (var p = k.OpenSubKey("Parameters"))
+                        svcDll = p?.GetValue("ServiceDll", null, RegistryValueOptions.DoNotExpandEnvironmentNames) as string;
+                    var display = k.GetValue("DisplayName") as string ?? sub;
+                    // A DisplayName starting with @ is an indirect resource reference, so the service
+                    // key name is shown instead.
+                    if (display.StartsWith('@')) display = sub;
+                    list.Add(new AutostartEntry
+                    {
+                        Id = $"{AutostartSource.Service}|{sub}",
+                        Source = AutostartSource.Service,
+                        Location = "HKLM\\" + path + "\\" + sub,
+                        Name = display,
+                        Command = image + (svcDll != null ? "  (" + svcDll + ")" : ""),
+                        Machine = true,
+                        RunAs = k.GetValue("ObjectName") as string,
+                        FilePath = svcDll != null ? ExpandPath(svcDll) : ResolveCommand(image)
+                    });
+                }
+                // One key that cannot be read costs that service only.
+                catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
+                { Gaps.Add(path + "\\" + sub); }
             }
         }
         catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
@@ -267,41 +273,46 @@ public sealed partial class AutostartCollector
                     foreach (dynamic task in (System.Collections.IEnumerable)folder.GetTasks(1))
                     {
                         string path = task.Path;
-                        bool enabled = task.Enabled;
-                        dynamic def = task.Definition;
-                        string? runAs = null;
-                        try { runAs = def.Principal.UserId as string; }
-                        catch (Exception ex) when (ex is System.Runtime.InteropServices.COMException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException) { /* ignore field */ }
-                        // The counter advances for every action, including skipped ones, so the Id
-                        // keeps the action's position.
-                        int idx = 0;
-                        foreach (dynamic action in (System.Collections.IEnumerable)def.Actions)
+                        try
                         {
-                            idx++;
-                            if ((int)action.Type != 0) continue;     // only EXEC actions count, rest are noise
-                            string exe = action.Path ?? "";
-                            string args = action.Arguments ?? "";
-                            list.Add(new AutostartEntry
+                            bool enabled = task.Enabled;
+                            dynamic def = task.Definition;
+                            string? runAs = null;
+                            try { runAs = def.Principal.UserId as string; }
+                            catch (Exception ex) when (ex is System.Runtime.InteropServices.COMException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException) { /* ignore field */ }
+                            // The counter advances for every action, including skipped ones, so the Id
+                            // keeps the action's position.
+                            int idx = 0;
+                            foreach (dynamic action in (System.Collections.IEnumerable)def.Actions)
                             {
-                                Id = $"{AutostartSource.ScheduledTask}|{path}|{idx}",
-                                Source = AutostartSource.ScheduledTask,
-                                Location = path,
-                                Name = (string)task.Name,
-                                Command = (exe.Contains(' ') && !exe.StartsWith('"') ? $"\"{exe}\"" : exe)
-                                        + (args.Length > 0 ? " " + args : ""),
-                                Machine = true,
-                                RunAs = runAs,
-                                Enabled = enabled,
-                                CanToggle = true,
-                                ToggleKey = "TASK|" + path,
-                                FilePath = ResolveCommand(exe.Trim('"'))
-                            });
+                                idx++;
+                                if ((int)action.Type != 0) continue;     // only EXEC actions count, rest are noise
+                                string exe = action.Path ?? "";
+                                string args = action.Arguments ?? "";
+                                list.Add(new AutostartEntry
+                                {
+                                    Id = $"{AutostartSource.ScheduledTask}|{path}|{idx}",
+                                    Source = AutostartSource.ScheduledTask,
+                                    Location = path,
+                                    Name = (string)task.Name,
+                                    Command = (exe.Contains(' ') && !exe.StartsWith('"') ? $"\"{exe}\"" : exe)
+                                            + (args.Length > 0 ? " " + args : ""),
+                                    Machine = true,
+                                    RunAs = runAs,
+                                    Enabled = enabled,
+                                    CanToggle = true,
+                                    ToggleKey = "TASK|" + path,
+                                    FilePath = ResolveCommand(exe.Trim('"'))
+                                });
+                            }
                         }
+                        // One unreadable task costs that task only; it is recorded as a gap.
+                        catch (Exception ex) when (ex is System.Runtime.InteropServices.COMException or UnauthorizedAccessException) { Gaps.Add(path); }
                     }
                     foreach (dynamic sub in (System.Collections.IEnumerable)folder.GetFolders(0))
                         Walk(sub, depth + 1);
                 }
-                catch (Exception ex) when (ex is System.Runtime.InteropServices.COMException or UnauthorizedAccessException) { }
+                catch (Exception ex) when (ex is System.Runtime.InteropServices.COMException or UnauthorizedAccessException) { Gaps.Add((string)folder.Path); }
             }
         }
         catch (Exception ex) when (ex is System.Runtime.InteropServices.COMException or UnauthorizedAccessException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException)

@@ -23,7 +23,8 @@ public static class WindowsLifecycle
     public static System.Nullable<Entry> Find(int build, string editionId, string productName)
     {
         var edition = editionId.Trim();
-        if (edition.StartsWith("Server", StringComparison.OrdinalIgnoreCase) ||
+        // ServerRdsh is the Enterprise multi-session client, which is tracked below.
+        if ((edition.StartsWith("Server", StringComparison.OrdinalIgnoreCase) && !edition.Equals("ServerRdsh", StringComparison.OrdinalIgnoreCase)) ||
             productName.Contains("Server", StringComparison.OrdinalIgnoreCase))
         {
             return null;

@@ -51,7 +51,7 @@ public static class ReportWriter
                 first == null ? "" : CoreTexts.Severity(first.Severity, de),
                 string.Join(" / ", i.Unchecked.Select(u => CoreTexts.Reason(u.Reason, de))),
                 CoreTexts.Zone(i.Zone, de),
-                i.Kind is FileKind.Executable or FileKind.Msi ? CoreTexts.Signature(i.Signature, de) : "",
+                i.Kind is FileKind.Executable or FileKind.Msi or FileKind.Cab ? CoreTexts.Signature(i.Signature, de) : "",
             ];
             sb.AppendLine(string.Join(sep, row.Select(Cell)));
         }

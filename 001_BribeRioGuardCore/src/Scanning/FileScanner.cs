@@ -77,6 +77,7 @@ public sealed class FileScanner
         // Starts well in the past so the first unforced Report passes the 120 ms throttle at once.
         var lastReport = -1000L;
         long filesTotal = 0, bytesTotal = 0, filesDone = 0, bytesDone = 0, reparse = 0;
+        var truncated = false;
         string? current = null;
 
         void Report(ScanPhase phase, bool force = false)
@@ -127,10 +128,10 @@ public sealed class FileScanner
                 report.Counts.Bytes += fi.Length;
                 foreach (var r in results)
                 {
-                    if (r.Effective is not (ItemOutcome.NoFinding or ItemOutcome.Skipped) &&
-                        report.Items.Count < options.Limits.MaxReportItems)
+                    if (r.Effective is not (ItemOutcome.NoFinding or ItemOutcome.Skipped))
                     {
-                        report.Items.Add(r);
+                        if (report.Items.Count < options.Limits.MaxReportItems) { report.Items.Add(r); }
+                        else { truncated = true; }
                     }
                 }
                 filesDone++;
@@ -162,8 +163,9 @@ public sealed class FileScanner
         report.Limits.Add($"ARCHIVE_DEPTH:{options.Limits.MaxArchiveDepth}");
         if (!_provider.Available) { report.Limits.Add("PROVIDER_UNAVAILABLE"); }
         // Compares the number of counted results that would be listed against the cap. Example:
-        // 1200 such results with a cap of 1000 add REPORT_TRUNCATED.
-        if (report.Counts.Total - report.Counts.NoFinding - report.Counts.Skipped >
+        // 1200 such results with a cap of 1000 add REPORT_TRUNCATED. Contained parts are not
+        // counted, so a part left out of Items adds it too.
+        if (truncated || report.Counts.Total - report.Counts.NoFinding - report.Counts.Skipped >
             options.Limits.MaxReportItems)
         {
             report.Limits.Add("REPORT_TRUNCATED");
@@ -444,8 +446,16 @@ public sealed class FileScanner
                 if (item.Kind == FileKind.Zip)
                 {
                     stream.Position = 0;
-                    InspectZip(item, stream, null, evidence, results, options, 0,
-                        new ArchiveBudget(options.Limits), null, ct);
+                    try
+                    {
+                        InspectZip(item, stream, null, evidence, results, options, 0,
+                            new ArchiveBudget(options.Limits), null, ct);
+                    }
+                    catch (InvalidDataException ex)
+                    {
+                        // A damaged archive is Damaged, as InspectContent reports it for smaller files.
+                        item.Unchecked.Add(new UncheckedPart(UncheckedReason.Damaged, $"{item.Kind}:{ex.Message}"));
+                    }
                 }
             }
 

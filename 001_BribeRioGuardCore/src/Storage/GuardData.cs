@@ -124,6 +124,7 @@ public sealed class GuardData
 
     public bool DeleteReport(string file)
     {
+        if (ReadOnly) { return false; }
         try
         {
             // nur innerhalb des Berichte-Ordners löschen

@@ -167,28 +167,57 @@ public sealed partial class BrowserViewModel : ObservableObject, IPage
         var since = System.DateTimeOffset.UtcNow.AddDays(-Days);
         var temp = _main.Data.TempDir;
 
-        var (ext, settings, downloads) = await Task.Run(() =>
+        // Busy is reset in finally, so a profile that throws does not block every later check.
+        try
         {
-            var e = new List<BrowserRowVm>();
-            var s = new List<BrowserRowVm>();
-            var d = new List<BrowserRowVm>();
-            foreach (var profile in chosen)
+            var (ext, settings, downloads) = await Task.Run(() =>
             {
-                foreach (var x in Browsers.ReadExtensions(profile))
-                    e.Add(new BrowserRowVm
-                    {
-                        Name = x.Name,
-                        Profile = profile.Display,
-                        Col3 = Loc.T("br.src." + x.Source),
-                        Col4 = x.Hosts.Any(h => h.Contains('*') || h == "<all_urls>")
-                            ? (Loc.De ? "Alle Webseiten" : "All websites") + (x.Permissions.Count > 0 ? " · " + string.Join(", ", x.Permissions.Take(3)) : "")
-                            : string.Join(", ", x.Permissions.Take(4)),
-                        Col5 = x.Enabled ? Loc.T("br.enabled") : Loc.T("br.disabled"),
-                        FindingList = x.Findings,
-                        Detail = x.Id + (x.Version is null ? "" : " · " + x.Version)
-                    });
+                var e = new List<BrowserRowVm>();
+                var s = new List<BrowserRowVm>();
+                var d = new List<BrowserRowVm>();
+                foreach (var profile in chosen)
+                {
+                    foreach (var x in Browsers.ReadExtensions(profile))
+                        e.Add(new BrowserRowVm
+                        {
+                            Name = x.Name,
+                            Profile = profile.Display,
+                            Col3 = Loc.T("br.src." + x.Source),
+                            Col4 = x.Hosts.Any(h => h.Contains('*') || h == "<all_urls>")
+                                ? (Loc.De ? "Alle Webseiten" : "All websites") + (x.Permissions.Count > 0 ? " · " + string.Join(", ", x.Permissions.Take(3)) : "")
+                                : string.Join(", ", x.Permissions.Take(4)),
+                            Col5 = x.Enabled ? Loc.T("br.enabled") : Loc.T("br.disabled"),
+                            FindingList = x.Findings,
+                            Detail = x.Id + (x.Version is null ? "" : " · " + x.Version)
+                        });
 
-                foreach (var x in Browsers.ReadSettings(profile))
+                    foreach (var x in Browsers.ReadSettings(profile))
+                        s.Add(new BrowserRowVm
+                        {
+                            Name = Loc.Of(x.Title),
+                            Profile = x.Scope,
+                            Col3 = x.Value,
+                            FindingList = x.Findings,
+                            Detail = x.Value
+                        });
+
+                    // The temp folder must exist before ReadDownloads receives it.
+                    System.IO.Directory.CreateDirectory(temp);
+                    foreach (var x in Browsers.ReadDownloads(profile, since, temp))
+                        d.Add(new BrowserRowVm
+                        {
+                            Name = System.IO.Path.GetFileName(x.TargetPath),
+                            Profile = profile.Display,
+                            Col3 = Fmt.Date(x.Started),
+                            Col4 = x.Url is not null ? HostOnly(x.Url) : "",
+                            Col5 = x.Exists ? Loc.T("br.exists") : Loc.T("br.missing"),
+                            Path = x.Exists ? x.TargetPath : null,
+                            FindingList = x.Findings,
+                            Detail = x.TargetPath + (x.Url is null ? "" : "\n" + x.Url)
+                        });
+                }
+                // Policies are read once for all profiles and listed with the settings.
+                foreach (var x in Browsers.ReadPolicies())
                     s.Add(new BrowserRowVm
                     {
                         Name = Loc.Of(x.Title),
@@ -197,44 +226,22 @@ public sealed partial class BrowserViewModel : ObservableObject, IPage
                         FindingList = x.Findings,
                         Detail = x.Value
                     });
+                return (e, s, d);
+            });
 
-                // The temp folder must exist before ReadDownloads receives it.
-                System.IO.Directory.CreateDirectory(temp);
-                foreach (var x in Browsers.ReadDownloads(profile, since, temp))
-                    d.Add(new BrowserRowVm
-                    {
-                        Name = System.IO.Path.GetFileName(x.TargetPath),
-                        Profile = profile.Display,
-                        Col3 = Fmt.Date(x.Started),
-                        Col4 = x.Url is not null ? HostOnly(x.Url) : "",
-                        Col5 = x.Exists ? Loc.T("br.exists") : Loc.T("br.missing"),
-                        Path = x.Exists ? x.TargetPath : null,
-                        FindingList = x.Findings,
-                        Detail = x.TargetPath + (x.Url is null ? "" : "\n" + x.Url)
-                    });
-            }
-            // Policies are read once for all profiles and listed with the settings.
-            foreach (var x in Browsers.ReadPolicies())
-                s.Add(new BrowserRowVm
-                {
-                    Name = Loc.Of(x.Title),
-                    Profile = x.Scope,
-                    Col3 = x.Value,
-                    FindingList = x.Findings,
-                    Detail = x.Value
-                });
-            return (e, s, d);
-        });
-
-        Fill(Extensions, ext);
-        Fill(Settings, settings);
-        // An empty result keeps the download-folder listing instead of clearing it.
-        if (downloads.Count > 0) Fill(Downloads, downloads);
-        HasRun = true;
-        Busy = false;
-        // The rows were replaced, so the old selection and its detail pane are dropped.
-        Selected = null;
-        _main.Tools.Refresh();
+            Fill(Extensions, ext);
+            Fill(Settings, settings);
+            // An empty result keeps the download-folder listing instead of clearing it.
+            if (downloads.Count > 0) Fill(Downloads, downloads);
+            HasRun = true;
+            // The rows were replaced, so the old selection and its detail pane are dropped.
+            Selected = null;
+            _main.Tools.Refresh();
+        }
+        finally
+        {
+            Busy = false;
+        }
     }
 
     /// <summary>Startet eine Prüfung über genau die Dateien, die hier als Download stehen.</summary>

@@ -43,6 +43,9 @@ public sealed partial class SystemViewModel : ObservableObject, IPage
 
     private List<AutostartVm> _all = new();
     private List<SoftwareVm> _software = new();
+    // What the last SetData got, so saving a baseline can redraw without losing dates or gaps.
+    private IReadOnlyCollection<string> _gaps = [];
+    private List<InstalledProgram> _programs = new();
     /// <summary>Naposledy načtená data — slouží k uložení baseliny a pro Zjednodušený pohled.</summary>
     public IReadOnlyList<AutostartEntry>? CachedAutostarts { get; private set; }
 
@@ -133,6 +136,8 @@ public sealed partial class SystemViewModel : ObservableObject, IPage
         List<InstalledProgram> software)
     {
         CachedAutostarts = entries;
+        _gaps = gaps;
+        _programs = software;
         var baseline = AutostartBaseline.Load(_main.Data.BaselinePath);
         // Order is worst scan outcome first, then entries that differ from the baseline, then
         // source, then name. Without a saved baseline every entry counts as Same.
@@ -224,8 +229,7 @@ public sealed partial class SystemViewModel : ObservableObject, IPage
         {
             AutostartBaseline.From(CachedAutostarts).Save(_main.Data.BaselinePath);
             // Přebarvení i bez přenačtení (není drahé).
-            SetData(CachedAutostarts.ToList(), Array.Empty<string>(),
-                _software.Select(s => new InstalledProgram(s.Name, s.Version, s.Publisher, null, true, false)).ToList());
+            SetData(CachedAutostarts.ToList(), _gaps, _programs);
             _main.ShowToast(Loc.T("sys.baselineSaved"));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
