@@ -4,17 +4,17 @@ namespace BribeRio.Guard.Core.Inspection;
 /// Shannon entropy over sliding windows of raw bytes. Packed, encrypted or compressed data comes
 /// close to 8 bits per byte; text and source code stay well below.
 /// </summary>
-/// <param name="window">Window size as a power of two: 10 gives 1024 bytes.</param>
+/// <param name="windowBits">Window size as a power of two: 10 gives 1024 bytes.</param>
 /// <param name="threshold">Share of the 8-bit maximum from which a window is suspicious.</param>
 /// <param name="ratio">Step between windows as a share of the window: 0.5 overlaps them by half.</param>
-public sealed class BinaryEntropyScorer(int window, float threshold, float ratio)
+public sealed class BinaryEntropyScorer(int windowBits, float threshold, float ratio)
 {
     public readonly record struct Window(int Offset, bool Suspicious);
 
     /// <summary>Input shorter than one window gives no window.</summary>
     public IEnumerable<Window> Analyze(byte[] bytes)
     {
-        var size = 1 << window;
+        var size = 1 << windowBits;
         var step = Math.Max(1, (int)(size * ratio));
         var counts = new int[256];
         for (var offset = 0; offset + size <= bytes.Length; offset += step)

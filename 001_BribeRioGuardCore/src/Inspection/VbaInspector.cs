@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 namespace BribeRio.Guard.Core.Inspection;
 
 /// <summary>
-/// Hard-tier VBA static scanner. Walks raw text for auto-run markers
+/// Static VBA scanner. Walks raw text for auto-run markers
 /// (AutoOpen, Document_Open, Workbook_Open, etc.), indicators of CVE-2026-21509
 /// (CreateObject / GetObject with shell-handler GUIDs, VBA0-prefixed variables)
 /// and an entropy heuristic for obfuscated code. Used by the analysis worker
@@ -46,10 +46,10 @@ public static partial class VbaInspector
         if (bytes.Length >= 1024)
         {
             // This scores the raw bytes, not the decoded text. Sources under 1024 bytes skip it.
-            var windowCount = new BinaryEntropyScorer(10, 0.95f, 0.5f).Analyze(bytes)
+            var suspiciousWindows = new BinaryEntropyScorer(10, 0.95f, 0.5f).Analyze(bytes)
                 .Count(w => w.Suspicious);
-            if (windowCount > 0)
-                hits.Add($"high-entropy windows ({windowCount})");
+            if (suspiciousWindows > 0)
+                hits.Add($"high-entropy windows ({suspiciousWindows})");
         }
         // Empty input yields an empty list; null bytes throw when decoding.
         return hits;
@@ -61,7 +61,6 @@ public static partial class VbaInspector
     [ExcludeFromCodeCoverage]
     private static int CountMatches(string text, string pattern)
     {
-        var matches = Regex.Matches(text, pattern, RegexOptions.IgnoreCase);
-        return matches.Count;
+        return Regex.Matches(text, pattern, RegexOptions.IgnoreCase).Count;
     }
 }

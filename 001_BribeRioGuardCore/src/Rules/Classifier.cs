@@ -33,25 +33,25 @@ public static class Classifier
 
 		// Includes the leading dot and is empty when the name has none; it is also reused as
 		// evidence detail.
-		var leaf = Path.GetExtension(ctx.Name);
+		var extension = Path.GetExtension(ctx.Name);
 		// A disguised double extension takes precedence, so one name never yields both GN-002 and
 		// GN-003.
 		if (FileSniffer.DisguisedExtension(ctx.Name) is { } fake)
-			Add("GN-002", [new Evidence("name", "NAME_DOUBLE_EXT", fake + " → " + leaf)]);
+			Add("GN-002", [new Evidence("name", "NAME_DOUBLE_EXT", fake + " → " + extension)]);
 		else if (FileSniffer.HasPaddedExtension(ctx.Name))
-			Add("GN-003", [new Evidence("name", "NAME_PADDED", leaf)]);
+			Add("GN-003", [new Evidence("name", "NAME_PADDED", extension)]);
 
 		// --- content vs. extension ------------------------------------------
 
 		// Executable content behind a document extension.
-		if (ctx.Kind == FileKind.Executable && leaf.Length > 0
-			&& FileSniffer.DocumentLikeExtensions.Contains(leaf)
-			&& !FileSniffer.ExecutableExtensions.Contains(leaf)
-			&& !FileSniffer.LibraryExtensions.Contains(leaf))
+		if (ctx.Kind == FileKind.Executable && extension.Length > 0
+			&& FileSniffer.DocumentLikeExtensions.Contains(extension)
+			&& !FileSniffer.ExecutableExtensions.Contains(extension)
+			&& !FileSniffer.LibraryExtensions.Contains(extension))
 		{
 			// Library extensions are excluded so a PE named as a library is not reported as a
 			// mismatch.
-			Add("GT-001", [new Evidence("type", "TYPE_MISMATCH", "PE ≠ " + leaf)]);
+			Add("GT-001", [new Evidence("type", "TYPE_MISMATCH", "PE ≠ " + extension)]);
 		}
 
 		// --- Authenticode ----------------------------------------------------
@@ -59,8 +59,8 @@ public static class Classifier
 		// Altered after signing is a different class than unsigned.
 		if (ctx.Signature is { State: SignatureState.BadDigest })
 			Add("GS-001", [new Evidence("authenticode", "SIG_BAD_DIGEST", ctx.Signature.Signer ?? "")]);
-		else if (ctx.Signature is { State: SignatureState.Untrusted } tampered)
-			Add("GS-002", [new Evidence("authenticode", "SIG_UNTRUSTED", tampered.Signer + " " + tampered.Code)]);
+		else if (ctx.Signature is { State: SignatureState.Untrusted } untrusted)
+			Add("GS-002", [new Evidence("authenticode", "SIG_UNTRUSTED", untrusted.Signer + " " + untrusted.Code)]);
 		else if (fromInternet
 			&& (ctx.Kind == FileKind.Executable || ctx.Kind == FileKind.Msi)
 			&& ctx.Signature is { State: SignatureState.NotSigned })
@@ -256,13 +256,13 @@ public static class Classifier
 	/// The order sets precedence: Malware, then Suspicious, then any finding, then incomplete
 	/// coverage. A finding from a partial scan is therefore never reported as Unchecked.
 	/// </summary>
-	public static Model.ItemOutcome Outcome(IReadOnlyList<Finding> findings, Coverage coverage)
+	public static ItemOutcome Outcome(IReadOnlyList<Finding> findings, Coverage coverage)
 	{
-		if (findings.Any(f => f.Kind == FindingKind.Malware)) return Model.ItemOutcome.Detected;
-		if (findings.Any(f => f.Kind == FindingKind.Suspicious)) return Model.ItemOutcome.Suspicious;
-		if (findings.Count > 0) return Model.ItemOutcome.Hint;
-		if (coverage != Coverage.Full) return Model.ItemOutcome.Unchecked;
-		return Model.ItemOutcome.NoFinding;
+		if (findings.Any(f => f.Kind == FindingKind.Malware)) return ItemOutcome.Detected;
+		if (findings.Any(f => f.Kind == FindingKind.Suspicious)) return ItemOutcome.Suspicious;
+		if (findings.Count > 0) return ItemOutcome.Hint;
+		if (coverage != Coverage.Full) return ItemOutcome.Unchecked;
+		return ItemOutcome.NoFinding;
 	}
 
 	/// <summary>

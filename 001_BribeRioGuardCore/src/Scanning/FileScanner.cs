@@ -11,7 +11,7 @@ using BribeRio.Guard.Core.Trust;
 namespace BribeRio.Guard.Core.Scanning;
 
 /// <summary>
-/// The scan process (SPEC §9.6). Enumeration and item handling: exclusion before any I/O,
+/// The scan process. Enumeration and item handling: exclusion before any I/O,
 /// live <c>Exists</c>/attribute checks (an item that disappeared or turned into a cloud
 /// reference becomes NotChecked, never Clean), reparse points not followed, per-folder
 /// errors explained rather than fatal, container limits on time, entry count, unpacked size
@@ -60,7 +60,7 @@ public sealed class FileScanner
             Mode = options.Mode,
             Roots = [.. options.Roots],
             GuardVersion = GuardVersion,
-            RulesVersion = 2,
+            RulesVersion = RuleCatalog.Version,
             Provider = new ProviderInfo(_provider.Available, _provider.ProviderNames,
                 _provider.Available ? null : "AMSI_UNAVAILABLE"),
         };
@@ -92,7 +92,7 @@ public sealed class FileScanner
                 pause?.IsPaused ?? false));
         }
 
-        void Folder(string dir, UncheckedReason reason) =>
+        void FolderError(string dir, UncheckedReason reason) =>
             Add(report, options, new ScanItemResult
             {
                 Path = dir,
@@ -114,7 +114,7 @@ public sealed class FileScanner
 
             // Only this second pass passes the callbacks, so an unreadable folder or a skipped
             // reparse directory is recorded once, not once per pass.
-            foreach (var fi in Enumerate(options, ct, Folder, () => reparse++))
+            foreach (var fi in Enumerate(options, ct, FolderError, () => reparse++))
             {
                 pause?.Wait(ct);
                 ct.ThrowIfCancellationRequested();
@@ -375,7 +375,7 @@ public sealed class FileScanner
             var lowRiskContent = FileSniffer.IsLowRiskKind(item.Kind) && item.Kind != FileKind.Empty;
             if (options.Scope == ScanScope.RiskFormats && lowRiskContent)
             {
-                // RiskFormats never reads or hashes ordinary content (SPEC §7.3.2).
+                // RiskFormats never reads or hashes ordinary content.
                 var metadataFindings = Classifier.Evaluate(Context(item, file.Name, null), []);
                 item.Findings.AddRange(metadataFindings);
                 // With no findings the item becomes Skipped, which Run neither lists nor reports
@@ -581,7 +581,7 @@ public sealed class FileScanner
             provider = _provider.Scan(content, contentName);
 
             // Only a confirmed answer is kept: availability and failures are transient and
-            // must be asked again rather than pinned for the whole scan (SPEC §10.6).
+            // must be asked again rather than pinned for the whole scan.
             if (provider.Verdict is ProviderVerdict.NotDetected or ProviderVerdict.Detected
                 or ProviderVerdict.BlockedByAdmin)
             {
@@ -655,9 +655,9 @@ public sealed class FileScanner
             // The index is always found, because own was filtered on the same rule ids.
             var index = item.Findings.FindIndex(f =>
                 f.RuleId is "GA-001" or "GA-003");
-            var rule = item.Findings[index];
+            var finding = item.Findings[index];
             // A threat reported twice is added once.
-            if (rule.Evidence.Any(e => e.Code == "THREAT_NAME" && e.Detail == name.Threat)) { continue; }
+            if (finding.Evidence.Any(e => e.Code == "THREAT_NAME" && e.Detail == name.Threat)) { continue; }
 
             var evidence = new List<Evidence> { new("defender", "THREAT_NAME", name.Threat) };
             // A threat name that matches a known family adds that family's description.
@@ -669,13 +669,13 @@ public sealed class FileScanner
             // with them the verdict, stay as they were.
             item.Findings[index] = new Finding
             {
-                RuleId = rule.RuleId,
-                RuleVersion = rule.RuleVersion,
-                Kind = rule.Kind,
-                Severity = rule.Severity,
-                Confidence = rule.Confidence,
-                Evidence = [.. rule.Evidence, .. evidence],
-                Id = rule.Id,
+                RuleId = finding.RuleId,
+                RuleVersion = finding.RuleVersion,
+                Kind = finding.Kind,
+                Severity = finding.Severity,
+                Confidence = finding.Confidence,
+                Evidence = [.. finding.Evidence, .. evidence],
+                Id = finding.Id,
             };
         }
     }
@@ -706,10 +706,10 @@ public sealed class FileScanner
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { }
         }
 
-        var tools = RemoteAdmin.Match(item.Signature?.Signer, company, product, description, original, file.Name);
-        if (tools is not null)
+        var remoteTool = RemoteAdmin.Match(item.Signature?.Signer, company, product, description, original, file.Name);
+        if (remoteTool is not null)
         {
-            evidence.Add(new Evidence("pe", "RMM_PRODUCT", tools));
+            evidence.Add(new Evidence("pe", "RMM_PRODUCT", remoteTool));
             // A file name that does not mention the tool but carries a document pretext
             // is noted as well.
             if (!RemoteAdmin.NameMentionsProduct(file.Name) &&
@@ -864,10 +864,9 @@ public sealed class FileScanner
     }
 
     /// <summary>
-    /// One library path for every container: the entry count is a deliberate cap (SPEC
-    /// §7.10). Exhaustion is reported as a limit that was reached, once per container and
-    /// however many entries are left over — that is what distinguishes it from clean
-    /// (SPEC §7.2.1).
+    /// One library path for every container: the entry count is a deliberate cap.
+    /// Exhaustion is reported as a limit that was reached, once per container and
+    /// however many entries are left over — that is what distinguishes it from clean.
     /// </summary>
     private static bool NextEntry(ScanItemResult container, ArchiveBudget budget,
         CancellationToken ct)
@@ -932,7 +931,7 @@ public sealed class FileScanner
         }
 
         // RiskFormats applies to contained items too: ordinary content is judged on its
-        // metadata only (SPEC §7.3.2).
+        // metadata only.
         if (options.Scope == ScanScope.RiskFormats &&
             FileSniffer.IsLowRiskKind(child.Kind) && child.Kind != FileKind.Empty)
         {
@@ -946,7 +945,7 @@ public sealed class FileScanner
             return (child, evidence);
         }
 
-        var provider = data.Length == 0 ? null : (ProviderResult?)ScanProvider(data,
+        var provider = data.Length == 0 ? null : ScanProvider(data,
             $"{container.Path}|{innerPath}", child.Sha256, child);
         if (data.Length == 0) { child.ProviderChecked = true; }
         // Signature verification takes a file path, and this part exists only in memory, so it is
@@ -1054,10 +1053,10 @@ public sealed class FileScanner
                 budget.Unpacked + entry.Length > budget.Limits.MaxArchiveUnpacked)
             {
                 // An entry the decompressor never sees cannot attack it.
-                var name = container.InnerPath is null ? entry.FullName : $"{container.InnerPath} › {entry.FullName}";
+                var inner = container.InnerPath is null ? entry.FullName : $"{container.InnerPath} › {entry.FullName}";
                 var childItem = new ScanItemResult
                 {
-                    Path = container.Path, InnerPath = name, Size = entry.Length, Zone = container.Zone,
+                    Path = container.Path, InnerPath = inner, Size = entry.Length, Zone = container.Zone,
                     LastWriteUtc = entry.LastWriteTime,
                 };
                 childItem.Unchecked.Add(new UncheckedPart(ratioSuspicious ? UncheckedReason.LimitReached : UncheckedReason.TooLarge,
@@ -1090,7 +1089,7 @@ public sealed class FileScanner
             evidence.Add(new Evidence("zip", "ZIP_DECRYPTED", opened.ToString()));
         }
 
-        // A container's verdict travels with its contents (SPEC §9.6.4), so an unchecked
+        // A container's verdict travels with its contents, so an unchecked
         // direct part inside one propagates upward.
         if (results.Skip(1).Any(r => r.InnerPath is not null && r.Path == container.Path && r.Unchecked.Count > 0 &&
                                      IsDirectChildOf(r, container)))
@@ -1287,7 +1286,7 @@ public sealed class FileScanner
 
     /// <summary>
     /// Connects downloads to the documents that named them, using only the origin URLs
-    /// already read — never a network lookup (SPEC §8.5). The test is deliberately exact:
+    /// already read — never a network lookup. The test is deliberately exact:
     /// same normalized URL first, then the same registrable site outside a table of hosts
     /// shared by a large part of the web, and in both cases the linking document must not
     /// be the download itself.
@@ -1313,7 +1312,7 @@ public sealed class FileScanner
             var zone = item.Zone!;
             DocumentLink? origin = null;
             string? matched = null;
-            string? rule = null;
+            string? linkCode = null;
             // The host URL is tried before the referrer. A link found in the download itself never
             // counts.
             foreach (var candidate in new[] { zone.HostUrl, zone.ReferrerUrl })
@@ -1323,7 +1322,7 @@ public sealed class FileScanner
                 if (url is not null && byUrl.TryGetValue(url, out var exact) &&
                     exact.SourcePath != item.Path)
                 {
-                    (origin, matched, rule) = (exact, candidate, "DOC_LINK_EXACT");
+                    (origin, matched, linkCode) = (exact, candidate, "DOC_LINK_EXACT");
                     break;
                 }
             }
@@ -1338,7 +1337,7 @@ public sealed class FileScanner
                     if (_links.FirstOrDefault(l => l.SourcePath != item.Path &&
                         Links.SameSite(Links.Host(l.Url), host)) is { } site)
                     {
-                        (origin, matched, rule) = (site, candidate, "DOC_LINK_SITE");
+                        (origin, matched, linkCode) = (site, candidate, "DOC_LINK_SITE");
                         break;
                     }
                 }
@@ -1350,7 +1349,7 @@ public sealed class FileScanner
             var effective = item.Effective;
             item.Findings.Add(Classifier.Make("GW-003", $"{item.Path}|{item.Sha256}", [
                 new Evidence("motw", "ZONE_URL", Links.ForEvidence(matched!)),
-                new Evidence("link", rule!, origin.Source),
+                new Evidence("link", linkCode!, origin.Source),
             ], item.Kind is FileKind.Zip or FileKind.Rar or FileKind.SevenZip or FileKind.Gzip
                 or FileKind.Cab or FileKind.DiskImage ? Severity.Medium : null));
             item.Outcome = Classifier.Outcome(item.Findings, item.Coverage);
@@ -1397,14 +1396,14 @@ public sealed class FileScanner
         /// The clock starts when the budget is created, so the limit covers all container work for
         /// the file, not each container separately.
         /// </summary>
-        private readonly System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
+        private readonly Stopwatch _clock = Stopwatch.StartNew();
         private bool _timeNoted;
 
         public ScanLimits Limits { get; } = limits;
         public long Unpacked;
         public int Entries;
 
-        /// <summary>Container wall-clock budget (SPEC §7.10), reported once rather than
+        /// <summary>Container wall-clock budget, reported once rather than
         /// per entry — extraction itself stays synchronous and uninterruptible.</summary>
         public bool TimeUp(ScanItemResult container)
         {
