@@ -157,7 +157,7 @@ public sealed class CompoundFile
         }
 
         // Entry 0 must be the root storage, which is type 5.
-        if (list.Count == 0 || list[0].Type != 5)
+        if (list.Count == 0 || list[0].Type != EntryType.Root)
         {
             throw new InvalidDataException("CFB_ROOT");
         }
@@ -336,8 +336,8 @@ public sealed class CompoundFile
         public required long Size { get; init; }
         public Guid Clsid { get; init; }
         public string Path { get; internal set; } = "";
-        public bool IsStream => Type == 2;
-        public bool IsStorage => Type is 1 or 5;
+        public bool IsStream => Type == EntryType.Stream;
+        public bool IsStorage => Type is EntryType.Storage or EntryType.Root;
     }
 
     /// <summary>MS-CFB 2.6.1 Object-Type values, compared with <see cref="Entry.Type"/>.</summary>

@@ -176,12 +176,12 @@ public static class FileSniffer
 
             // HTML markers are only looked for in the first 1024 bytes; an .svg name also counts
             // as HTML.
-            var lower = head[..Math.Min(head.Length, 1024)];
+            var window = head[..Math.Min(head.Length, 1024)];
             return extension.Equals(".htm", StringComparison.OrdinalIgnoreCase) ||
                    extension.Equals(".html", StringComparison.OrdinalIgnoreCase) ||
                    extension.Equals(".svg", StringComparison.OrdinalIgnoreCase) ||
-                   ContainsAsciiIgnoreCase(lower, "<html") ||
-                   ContainsAsciiIgnoreCase(lower, "<!doctype html")
+                   ContainsAsciiIgnoreCase(window, "<html") ||
+                   ContainsAsciiIgnoreCase(window, "<!doctype html")
                 ? FileKind.Html
                 : FileKind.Text;
         }

@@ -43,7 +43,7 @@ public static partial class HtmlInspector
         // A page builds a file if it calls the legacy save API, creates a blob URL and triggers a
         // download, or pairs a download attribute with an application data URI.
         var built = builtInSave || (blobSave && downloadClick) ||
-                    (HtmlInspector.DownloadAttrRegex().IsMatch(text) && lower.Contains("data:application/"));
+                    (DownloadAttrRegex().IsMatch(text) && lower.Contains("data:application/"));
 
         // Only the first download name found is used.
         var suggested = DownloadNameRegex().Match(text) is { Success: true } named
@@ -96,7 +96,7 @@ public static partial class HtmlInspector
             // Only the last " › " segment of each payload name is reported.
             report.Evidence.Add(new Evidence("html", "HTML_EMBEDDED_PAYLOAD",
                 string.Join(", ", report.Payloads.Select(
-                    static p => { var parts = p.Item1.Split(" › "); return parts[^1]; }))));
+                    static p => p.Name.Split(" › ")[^1]))));
         }
         else if (built && largestEmbedded >= 4096)
         {

@@ -1214,18 +1214,18 @@ public static partial class MsgInspector
             return RtfMode.Plain;
 
         // \fromhtml or \fromtext stands among the leading control words.
-        int i = 0, depth = 0, n = rtf.Length;
-        // depth counts both opening braces and control words, so only the first ten such tokens
+        int i = 0, tokens = 0, n = rtf.Length;
+        // tokens counts both opening braces and control words, so only the first ten such tokens
         // are examined. Any other character ends the search as Plain. Example:
         // "{\rtf1\ansi\fromhtml1" reaches fromhtml as the fourth token and yields FromHtml.
-        while (i < n && depth < 10)
+        while (i < n && tokens < 10)
         {
             var c = rtf[i];
             if (c == '\n' || c == '\r')
                 i++;
             else if (c == '{')
             {
-                depth++;
+                tokens++;
                 i++;
             }
             else if (c == '\\' && i + 1 < n && IsAsciiLetter(rtf[i + 1]))
@@ -1248,7 +1248,7 @@ public static partial class MsgInspector
                     return param == "1" ? RtfMode.FromHtml : RtfMode.Plain;
                 if (word == "fromtext")
                     return RtfMode.FromText;
-                depth++;
+                tokens++;
             }
             else
                 return RtfMode.Plain;
@@ -1577,10 +1577,10 @@ public static partial class MsgInspector
         // [0] content, then SignedData: version, digestAlgorithms and the encapsulated content
         // info with its own OID.
         var content = outer.ReadSequence(new Asn1Tag(TagClass.ContextSpecific, 0));
-        var envelope = content.ReadSequence();
-        envelope.ReadInteger();
-        envelope.ReadEncodedValue();    // digestAlgorithms
-        var ci = envelope.ReadSequence();
+        var signedData = content.ReadSequence();
+        signedData.ReadInteger();
+        signedData.ReadEncodedValue();    // digestAlgorithms
+        var ci = signedData.ReadSequence();
         ci.ReadObjectIdentifier();
         // No embedded eContent: a detached signature.
         return (oid, ci.HasData ? ci.ReadSequence(new Asn1Tag(TagClass.ContextSpecific, 0)).ReadOctetString() : null);
@@ -1999,8 +1999,7 @@ public static partial class MsgInspector
             var bytes = new List<byte>();
             for (var i = 0; i < segments.Count; i++)
             {
-                var (_, _, ext, value) = segments[i];
-                var text = value;
+                var (_, _, ext, text) = segments[i];
                 if (!ext)
                 {
                     // Plain segments are taken as they are.

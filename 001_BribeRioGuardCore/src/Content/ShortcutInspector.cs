@@ -51,33 +51,33 @@ public static class ShortcutInspector
         {
             Need(d, pos, 4);
             // A size with the top bit set casts to a negative int, and Need rejects it.
-            var idlSize = (int)BinaryPrimitives.ReadUInt32LittleEndian(d[pos..]);
-            Need(d, pos, idlSize);
-            var idl = d.Slice(pos, idlSize);
-            if (idlSize >= 28)
+            var linkInfoSize = (int)BinaryPrimitives.ReadUInt32LittleEndian(d[pos..]);
+            Need(d, pos, linkInfoSize);
+            var linkInfo = d.Slice(pos, linkInfoSize);
+            if (linkInfoSize >= 28)
             {
-                var idListSize = (int)BinaryPrimitives.ReadUInt32LittleEndian(idl[4..]);
-                if ((BinaryPrimitives.ReadUInt32LittleEndian(idl[8..]) & 0x1) != 0)
+                var linkInfoHeaderSize = (int)BinaryPrimitives.ReadUInt32LittleEndian(linkInfo[4..]);
+                if ((BinaryPrimitives.ReadUInt32LittleEndian(linkInfo[8..]) & 0x1) != 0)
                 {
                     // The Unicode offset at 28 is only read when the value at offset 4 is at least
                     // 36, because only then does the block carry that field.
-                    if (idListSize >= 36 && idlSize >= 36)
+                    if (linkInfoHeaderSize >= 36 && linkInfoSize >= 36)
                     {
-                        var unicodeOff = (int)BinaryPrimitives.ReadUInt32LittleEndian(idl[28..]);
-                        if (unicodeOff > 0 && unicodeOff < idlSize) target = ReadZUnicode(idl[unicodeOff..]);
+                        var unicodeOff = (int)BinaryPrimitives.ReadUInt32LittleEndian(linkInfo[28..]);
+                        if (unicodeOff > 0 && unicodeOff < linkInfoSize) target = ReadZUnicode(linkInfo[unicodeOff..]);
                     }
                     if (string.IsNullOrEmpty(target))
                     {
-                        var localOff = (int)BinaryPrimitives.ReadUInt32LittleEndian(idl[16..]);
-                        if (localOff > 0 && localOff < idlSize) target = ReadZAnsi(idl[localOff..]);
+                        var localOff = (int)BinaryPrimitives.ReadUInt32LittleEndian(linkInfo[16..]);
+                        if (localOff > 0 && localOff < linkInfoSize) target = ReadZAnsi(linkInfo[localOff..]);
                     }
-                    var suffixOff = (int)BinaryPrimitives.ReadUInt32LittleEndian(idl[24..]);
+                    var suffixOff = (int)BinaryPrimitives.ReadUInt32LittleEndian(linkInfo[24..]);
                     // The suffix is only appended when a base path was found, so a suffix alone
                     // never becomes the target.
-                    if (suffixOff > 0 && suffixOff < idlSize && target is not null) target += ReadZAnsi(idl[suffixOff..]);
+                    if (suffixOff > 0 && suffixOff < linkInfoSize && target is not null) target += ReadZAnsi(linkInfo[suffixOff..]);
                 }
             }
-            pos += idlSize;
+            pos += linkInfoSize;
         }
         string? name = null, relative = null, working = null, arguments = null, icon = null;
         // These strings follow each other in this fixed order. Reading them in any other order

@@ -25,7 +25,7 @@ public static partial class VbaProject
     /// <summary>Read a VBA storage (e.g. "_VBA_PROJECT_CUR/VBA" or "Macros/VBA").
     /// Reads dir stream, decompresses; per project module stream reads + decompresses the
     /// source at its TextOffset (proper VBA source, not raw P-Code).</summary>
-    public static VbaProject.Result Read(CompoundFile cfb, string vbaStorage)
+    public static Result Read(CompoundFile cfb, string vbaStorage)
     {
         var dirEntry = cfb.Find(vbaStorage + "/dir");
         if (dirEntry is null) return new Result(Array.Empty<Module>(), false, "VBA_NO_DIR");
@@ -142,13 +142,13 @@ public static partial class VbaProject
         while (i + 6 <= dir.Length)
         {
             ushort id = BinaryPrimitives.ReadUInt16LittleEndian(dir.AsSpan(i));
-            uint rec = BinaryPrimitives.ReadUInt32LittleEndian(dir.AsSpan(i + 2));
+            uint size = BinaryPrimitives.ReadUInt32LittleEndian(dir.AsSpan(i + 2));
             i += 6;
-            if (id == 0x09) rec = 6;    // PROJECTVERSION is an unusual fixed-length form
+            if (id == 0x09) size = 6;    // PROJECTVERSION is an unusual fixed-length form
             // The comparison is done as uint, so a huge length throws here instead of overflowing
             // the int cast below.
-            if (rec > dir.Length - i) throw new InvalidDataException("VBA_DIR_RECORD");
-            var data = dir.AsSpan(i, (int)rec);
+            if (size > dir.Length - i) throw new InvalidDataException("VBA_DIR_RECORD");
+            var data = dir.AsSpan(i, (int)size);
             switch (id)
             {
                 case 0x19: pendingName = Encoding.Latin1.GetString(data); break;
@@ -156,7 +156,7 @@ public static partial class VbaProject
                 case 0x1A: pendingStream = Encoding.Latin1.GetString(data); break;
                 case 0x32: pendingStream = Encoding.Unicode.GetString(data); break;
                 // A record shorter than 4 bytes leaves the offset at 0.
-                case 0x31: pendingOffset = rec >= 4 ? BinaryPrimitives.ReadUInt32LittleEndian(data) : 0; break;
+                case 0x31: pendingOffset = size >= 4 ? BinaryPrimitives.ReadUInt32LittleEndian(data) : 0; break;
                 case 0x2B:
                     if (pendingStream is not null)
                         modules.Add((pendingName ?? pendingStream, pendingStream, pendingOffset));
@@ -164,7 +164,7 @@ public static partial class VbaProject
                     pendingStream = pendingName = null; pendingOffset = 0;
                     break;
             }
-            i += (int)rec;
+            i += (int)size;
         }
         return modules;
     }

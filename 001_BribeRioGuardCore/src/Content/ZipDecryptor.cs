@@ -188,10 +188,9 @@ public static partial class ZipDecryptor
         var searchLength = searchEnd + EocdSignature.Length;
         while (searchLength - minimum >= EocdSignature.Length)
         {
-            var begin = minimum;
-            var relative = zip.Slice(begin, searchLength - begin).LastIndexOf(EocdSignature);
+            var relative = zip.Slice(minimum, searchLength - minimum).LastIndexOf(EocdSignature);
             if (relative < 0) break;
-            var candidate = begin + relative;
+            var candidate = minimum + relative;
             // A candidate counts only if its declared comment fits inside the buffer. If it would
             // run past the end, the scan moves further back; otherwise the first fitting signature
             // from the end wins.
@@ -224,20 +223,20 @@ public static partial class ZipDecryptor
             if (eocd >= Zip64LocatorSize &&
                 U32(zip, eocd - Zip64LocatorSize) == SigZip64Locator)
             {
-                var metadataOffset = U64(zip, eocd - Zip64LocatorSize + 8);
+                var zip64EocdOffset = U64(zip, eocd - Zip64LocatorSize + 8);
                 // This bound keeps the whole 56-byte ZIP64 record inside the buffer, which also
                 // makes the int cast below lossless.
-                if (metadataOffset > (ulong)Math.Max(0, zip.Length - Zip64EocdSize) ||
+                if (zip64EocdOffset > (ulong)Math.Max(0, zip.Length - Zip64EocdSize) ||
                     zip.Length < Zip64EocdSize)
                     return Zip64Damaged;
 
-                var metadata = (int)metadataOffset;
-                if (U32(zip, metadata) != SigZip64Eocd)
+                var zip64Eocd = (int)zip64EocdOffset;
+                if (U32(zip, zip64Eocd) != SigZip64Eocd)
                     return Zip64Damaged;
 
-                var recordsOnDisk = U64(zip, metadata + 24);
-                var records = U64(zip, metadata + 32);
-                var directoryOffset = U64(zip, metadata + 48);
+                var recordsOnDisk = U64(zip, zip64Eocd + 24);
+                var records = U64(zip, zip64Eocd + 32);
+                var directoryOffset = U64(zip, zip64Eocd + 48);
                 if (records != recordsOnDisk)
                     return Spanned;
                 // Values above long.MaxValue are refused so the casts below cannot turn negative.
@@ -488,7 +487,7 @@ public static partial class ZipDecryptor
         // 66 bytes is the largest derived length, for strength 3: 2 * 32 + 2.
         Span<byte> stack = stackalloc byte[66];
         var derived = stack[..derivedLength];
-        Span<byte> mac = stackalloc byte[20];
+        Span<byte> mac = stackalloc byte[HMACSHA1.HashSizeInBytes];
         string? lastFailure = null;
         try
         {
