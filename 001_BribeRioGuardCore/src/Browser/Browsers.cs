@@ -153,7 +153,7 @@ public static partial class Browsers
                 {
                     try
                     {
-                        suppDoc = JsonDocument.Parse(ReadShared(Path.Combine(manifestPath!, "manifest.json")));
+                        suppDoc = JsonDocument.Parse(ReadShared(Path.Combine(manifestPath, "manifest.json")));
                         // Registered for disposal with the rest, because manifest keeps pointing
                         // into it after this block.
                         docs.Add(suppDoc);

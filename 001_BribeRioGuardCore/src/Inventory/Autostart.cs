@@ -7,7 +7,7 @@ using BribeRio.Guard.Core.Reports;
 namespace BribeRio.Guard.Core.Inventory;
 
 /// <summary>
-/// Baseline of autostart entries for change detection (plan §13.3). Keyed by the entry
+/// Baseline of autostart entries for change detection. Keyed by the entry
 /// Id (scope|source|name); the value is the executed command, so a path swap under the
 /// same name is still a change. Serialized with the shared GuardJson options.
 /// </summary>
@@ -36,7 +36,7 @@ public sealed class AutostartBaseline
         return b;
     }
 
-    /// <summary>Unbekannte Id ⇒ New, anderer Befehl ⇒ Changed, sonst Same (Plan §13.3).</summary>
+    /// <summary>Unbekannte Id ⇒ New, anderer Befehl ⇒ Changed, sonst Same.</summary>
     public Change Compare(AutostartEntry e)
     {
         if (!Commands.TryGetValue(e.Id, out var was)) return Change.New;
@@ -44,7 +44,7 @@ public sealed class AutostartBaseline
         return was == e.Command ? Change.Same : Change.Changed;
     }
 
-    /// <summary>Nicht mehr vorhandene Ids — still fortgeschrieben, kein Alarm (Plan §13.3).</summary>
+    /// <summary>Nicht mehr vorhandene Ids — still fortgeschrieben, kein Alarm.</summary>
     public IReadOnlyList<string> Removed(IEnumerable<AutostartEntry> current)
     {
         var ids = current.Select(e => e.Id).ToHashSet(StringComparer.Ordinal);
@@ -62,7 +62,7 @@ public sealed class AutostartBaseline
         File.Move(tmp, path, overwrite: true);
     }
 
-    /// <summary>Null ohne Datei oder kaputten Inhalt ⇒ erster Lauf (Plan §4.1, Credential-Schema-Muster).</summary>
+    /// <summary>Null ohne Datei oder kaputten Inhalt ⇒ erster Lauf.</summary>
     public static AutostartBaseline? Load(string path)
     {
         try
@@ -83,7 +83,7 @@ public sealed class AutostartBaseline
 /// geplante Tasks über den Schalter IRegisteredTask.Enabled, Registry-Run-Einträge
 /// über die StartupApproved-Bytes (Byte 0: 02 = an, 03 = aus; Bytes 4–11:
 /// Deaktivierungszeitpunkt als FILETIME-UTC). HKLM braucht Elevation — ohne
-/// ⇒ ACCESS_DENIED (Plan §13.3-Registerkarte „Autostart“, ACML A-20).
+/// ⇒ ACCESS_DENIED (Registerkarte „Autostart“).
 /// </summary>
 [SupportedOSPlatform("windows")]
 public static class AutostartToggle

@@ -181,19 +181,19 @@ public sealed partial class AutostartCollector
     }
     private void ReadAppInit(List<AutostartEntry> list)
     {
-        foreach (var base32 in new[] { @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Windows",
+        foreach (var keyPath in new[] { @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Windows",
                                         @"SOFTWARE\WOW6432Node\Microsoft\Windows NT\CurrentVersion\Windows" })
         {
-            using var k = Registry.LocalMachine.OpenSubKey(base32);
+            using var k = Registry.LocalMachine.OpenSubKey(keyPath);
             if (k?.GetValue("AppInit_DLLs") is not string val || val.Trim().Length == 0) continue;
             // A missing or zero LoadAppInit_DLLs counts as disabled, and AU-007 is raised only
             // when enabled.
             var loadEnabled = (k.GetValue("LoadAppInit_DLLs") is int le) && le != 0;
             list.Add(new AutostartEntry
             {
-                Id = $"{AutostartSource.AppInit}|{base32}",
+                Id = $"{AutostartSource.AppInit}|{keyPath}",
                 Source = AutostartSource.AppInit,
-                Location = "HKLM\\" + base32,
+                Location = "HKLM\\" + keyPath,
                 Name = "AppInit_DLLs",
                 Command = val,
                 Machine = true,
@@ -322,9 +322,9 @@ public sealed partial class AutostartCollector
     {
         try
         {
-            using var cmdS = new System.Management.ManagementObjectSearcher(
+            using var commandConsumers = new System.Management.ManagementObjectSearcher(
                 @"root\subscription", "SELECT Name, CommandLineTemplate, ExecutablePath FROM CommandLineEventConsumer");
-            foreach (System.Management.ManagementObject o in cmdS.Get())
+            foreach (System.Management.ManagementObject o in commandConsumers.Get())
             {
                 var name = o["Name"] as string ?? "?";
                 // CommandLineTemplate takes precedence. ExecutablePath is used only when the
@@ -341,10 +341,10 @@ public sealed partial class AutostartCollector
                     FilePath = ResolveCommand(cmd)
                 });
             }
-            using var asS = new System.Management.ManagementObjectSearcher(
+            using var scriptConsumers = new System.Management.ManagementObjectSearcher(
                 @"root\subscription", "SELECT Name, ScriptingEngine FROM ActiveScriptEventConsumer");
             // Script consumers have no file path, so only AU-009 can apply to them.
-            foreach (System.Management.ManagementObject o in asS.Get())
+            foreach (System.Management.ManagementObject o in scriptConsumers.Get())
             {
                 var name = o["Name"] as string ?? "?";
                 list.Add(new AutostartEntry
@@ -394,13 +394,12 @@ public sealed partial class AutostartCollector
                 e.Signature = sig;
             }
         }
-        var key = e.Id;
         void Add(string ruleId, params Evidence[] ev)
         {
             var r = RuleCatalog.Get(ruleId);
             e.Findings.Add(new Finding
             {
-                Id = Classifier.FindingId(key, r.Id), RuleId = r.Id, RuleVersion = r.Version,
+                Id = Classifier.FindingId(e.Id, r.Id), RuleId = r.Id, RuleVersion = r.Version,
                 Kind = r.Kind, Severity = r.Severity, Confidence = r.Confidence, Evidence = ev
             });
         }
@@ -530,9 +529,9 @@ public sealed partial class AutostartCollector
         // is.
         if (!Path.IsPathRooted(p) && p.Length > 0)
         {
-            foreach (var hit in new[] { Environment.SystemDirectory, _windows })
+            foreach (var dir in new[] { Environment.SystemDirectory, _windows })
             {
-                var c = Path.Combine(hit, p);
+                var c = Path.Combine(dir, p);
                 if (File.Exists(c)) return c;
                 if (!Path.HasExtension(p) && File.Exists(c + ".exe")) return c + ".exe";
             }
@@ -549,7 +548,7 @@ public sealed partial class AutostartCollector
         else
         {
             var m = ExeRegex().Match(trimmed);
-            exe = m != null && m.Success ? m.Groups[1].Value : trimmed.Split(' ')[0];
+            exe = m.Success ? m.Groups[1].Value : trimmed.Split(' ')[0];
         }
         return Path.GetFileName(exe);
     }

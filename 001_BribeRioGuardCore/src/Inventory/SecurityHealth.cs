@@ -1,6 +1,6 @@
 namespace BribeRio.Guard.Core.Inventory;
 
-/// <summary>Eine Zeile aus Erkenntnis 18 (Plan §6): Firewall, Defender, AMSI, AV/EDR, Secure Desktop.</summary>
+/// <summary>Eine Zeile des Schutzstatus: Firewall, Defender, AMSI, AV/EDR, Secure Desktop.</summary>
 public sealed record StateItem(
     string Key,
     StateLevel Level,
@@ -17,8 +17,8 @@ public sealed record AntivirusProduct(
     string State);
 
 /// <summary>
-/// Momentaufnahme des Eigenschutz- und Schutzstatus (Plan §16 Phase 4, Status-Tab „Sicherheit“).
-/// AV-Anzeige, nicht Anspruch (Erkenntnis 8): fehlender/älterer AV erhöht den Stufenpegel nie.
+/// Momentaufnahme des Eigenschutz- und Schutzstatus (Status-Tab „Sicherheit“).
+/// AV-Anzeige, nicht Anspruch: fehlender/älterer AV erhöht den Stufenpegel nie.
 /// </summary>
 public sealed class SecuritySnapshot
 {

@@ -93,9 +93,9 @@ public static class SecurityState
                 string name = mo["displayName"] as string ?? "?";
                 // A missing productState becomes 0 and decodes to unknown.
                 uint state = Convert.ToUInt32(mo["productState"] ?? 0u, CultureInfo.InvariantCulture);
-                var (enabled, done) = DecodeProductState(state);
+                var (enabled, upToDate) = DecodeProductState(state);
                 snap.Antivirus.Add(new AntivirusProduct(
-                    name, enabled, done,
+                    name, enabled, upToDate,
                     name.Contains("Defender", StringComparison.OrdinalIgnoreCase),
                     "0x" + state.ToString("X6")));
             }
@@ -143,7 +143,7 @@ public static class SecurityState
     }
 
     /// <summary>Dekodiert das productState-Feld des Sicherheitscenters (MS-SCA / CSS-Exchange).</summary>
-    public static (bool? Enabled, bool? Done) DecodeProductState(uint state)
+    public static (bool? Enabled, bool? UpToDate) DecodeProductState(uint state)
     {
         // A zero state, which is also what a missing productState turns into, yields (null, null).
         // Callers test "== true" or "== false", so such a product counts as neither on nor
@@ -153,8 +153,8 @@ public static class SecurityState
         // 0x061100 gives 1 and 0, so it is on and current. 0x060110 gives 0 and 1, so it is off
         // and outdated.
         bool on = ((state >> 12) & 0xF) == 0x1;
-        bool done = ((state >> 4) & 0xF) == 0x0;
-        return (on, done);
+        bool upToDate = ((state >> 4) & 0xF) == 0x0;
+        return (on, upToDate);
     }
 
     private static void AddDefender(SecuritySnapshot snap, DateTime now)
@@ -200,14 +200,14 @@ public static class SecurityState
                 StateLevel level = !realtime ? StateLevel.Problem : ageDays > 7 ? StateLevel.Attention : StateLevel.Good;
                 // The German and English texts use their own culture formats, and an unknown date
                 // becomes a fixed word.
-                string when0 = sigUpdated?.ToLocalTime().ToString("g", CultureInfo.GetCultureInfo("de-DE")) ?? "unbekannt";
-                string when1 = sigUpdated?.ToLocalTime().ToString("g", CultureInfo.GetCultureInfo("en-US")) ?? "unknown";
+                string whenDe = sigUpdated?.ToLocalTime().ToString("g", CultureInfo.GetCultureInfo("de-DE")) ?? "unbekannt";
+                string whenEn = sigUpdated?.ToLocalTime().ToString("g", CultureInfo.GetCultureInfo("en-US")) ?? "unknown";
 
                 snap.Items.Add(new StateItem("defender", level,
                     new Text2("Microsoft Defender", "Microsoft Defender"),
                     realtime ? new Text2("Echtzeitschutz an", "Real-time protection on") : new Text2("Echtzeitschutz aus", "Real-time protection off"),
-                    new Text2($"Erkennungsdaten {sigVersion} vom {when0}{(tamper ? ", Manipulationsschutz an" : ", Manipulationsschutz aus")}.",
-                              $"Detection data {sigVersion} of {when1}{(tamper ? ", tamper protection on" : ", tamper protection off")}."),
+                    new Text2($"Erkennungsdaten {sigVersion} vom {whenDe}{(tamper ? ", Manipulationsschutz an" : ", Manipulationsschutz aus")}.",
+                              $"Detection data {sigVersion} of {whenEn}{(tamper ? ", tamper protection on" : ", tamper protection off")}."),
                     "MSFT_MpComputerStatus"));
             }
         }
@@ -353,7 +353,7 @@ public static class SecurityState
                             $"Security updates until {end.ToString("d", en)} ({entry.Value.Note.English}).")
                 : new Text2($"Seit {end.ToString("d", de)} gibt es für diese Fassung keine Sicherheitsupdates mehr ({entry.Value.Note.German}). Auf eine aktuelle Fassung aktualisieren.",
                             $"Since {end.ToString("d", en)} this version gets no more security updates ({entry.Value.Note.English}). Update to a current version."),
-            "Registry + Lebenszyklus-Tabelle 09.12.2026"));
+            "Registry + Lebenszyklus-Tabelle " + WindowsLifecycle.TableDate));
     }
 
     private static void AddLastUpdate(SecuritySnapshot snap, DateTime now)
@@ -364,7 +364,7 @@ public static class SecurityState
             using var searcher = new ManagementObjectSearcher("SELECT InstalledOn FROM Win32_QuickFixEngineering");
             foreach (ManagementBaseObject mo in searcher.Get())
             {
-                string? raw = ((ManagementObject)mo)["InstalledOn"] as string;
+                string? raw = mo["InstalledOn"] as string;
                 // Dates that do not parse are skipped, and the newest parseable date wins. With no
                 // parseable date at all, the Unknown item below is used.
                 if (raw is not null && DateTime.TryParse(raw, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out DateTime d) &&

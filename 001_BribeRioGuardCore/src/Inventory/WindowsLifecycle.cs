@@ -20,7 +20,7 @@ public static class WindowsLifecycle
     /// Returns null for server products, LTSC builds without an entry, and builds outside both
     /// tables. editionId and productName must not be null.
     /// </summary>
-    public static System.Nullable<Entry> Find(int build, string editionId, string productName)
+    public static Entry? Find(int build, string editionId, string productName)
     {
         var edition = editionId.Trim();
         // ServerRdsh is the Enterprise multi-session client, which is tracked below.
@@ -58,12 +58,12 @@ public static class WindowsLifecycle
             };
         }
 
-        // Only exact builds match. For example, 22631 with a tracked edition gives the LtscEnd of
+        // Only exact builds match. For example, 22631 with a tracked edition gives the EnterpriseEnd of
         // the 23H2 row. Windows 11 builds not in the table give null.
         if (Windows11.TryGetValue(build, out var branch))
         {
             var label = $"Windows 11 {branch.Version}, {(tracked ? "Enterprise/Education" : "Home/Pro")}";
-            return new Entry(tracked ? branch.LtscEnd : branch.MainstreamEnd, new Text2(label, label));
+            return new Entry(tracked ? branch.EnterpriseEnd : branch.MainstreamEnd, new Text2(label, label));
         }
 
         // Builds 10240 to 21999 share one end date, whatever the edition.
@@ -76,7 +76,7 @@ public static class WindowsLifecycle
     }
 
     // Build -> (Anzeigebezeichnung, Supportende Home/Pro, Supportende Enterprise/Education)
-    private static readonly Dictionary<int, (string Version, DateTime MainstreamEnd, DateTime LtscEnd)> Windows11 = new()
+    private static readonly Dictionary<int, (string Version, DateTime MainstreamEnd, DateTime EnterpriseEnd)> Windows11 = new()
     {
         [22000] = ("21H2", new DateTime(2023, 10, 10), new DateTime(2024, 10, 8)),
         [22621] = ("22H2", new DateTime(2024, 10, 8), new DateTime(2025, 10, 14)),
