@@ -1,6 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace BribeRio.Guard.Core.Model;
 
 public enum ScanMode { Quick, Custom, Files, Removable, Full }

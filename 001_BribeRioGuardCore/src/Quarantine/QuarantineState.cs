@@ -1,7 +1,3 @@
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace BribeRio.Guard.Core.Quarantine;
 
 /// <summary>

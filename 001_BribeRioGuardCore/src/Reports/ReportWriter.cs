@@ -44,7 +44,7 @@ public static class ReportWriter
                 i.Path,
                 i.InnerPath ?? "",
                 CoreTexts.FileKindName(i.Kind, de),
-                i.Size.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                i.Size.ToString(CultureInfo.InvariantCulture),
                 i.Sha256 ?? "",
                 string.Join(" ", i.Findings.Select(f => f.RuleId)),
                 first == null ? "" : CoreTexts.Kind(first.Kind, de),
@@ -73,7 +73,7 @@ public static class ReportWriter
 
     public static string Html(ScanReport report, bool de)
     {
-        var c = System.Globalization.CultureInfo.GetCultureInfo(de ? "de-DE" : "en-US");
+        var c = CultureInfo.GetCultureInfo(de ? "de-DE" : "en-US");
         var tz = FindZone(report.TimeZone);
         var sb = new StringBuilder();
         string title = de ? "Prüfbericht BribeRio Guard" : "BribeRio Guard scan report";
@@ -99,21 +99,20 @@ public static class ReportWriter
             report.Provider.Available
                 ? string.Join(", ", report.Provider.Providers)
                 : de ? "nicht erreichbar – kein Inhalt wurde auf bekannte Schadsoftware geprüft" : "not reachable – no content was checked for known malware");
-        string versionsLabel = de ? "Fassungen" : "Versions";
-        Kv(versionsLabel, $"Guard {report.GuardVersion} · {(de ? "Regeln" : "rules")} {report.RulesVersion}");
+        Kv(de ? "Fassungen" : "Versions", $"Guard {report.GuardVersion} · {(de ? "Regeln" : "rules")} {report.RulesVersion}");
         sb.Append("</table>");
 
-        var c2 = report.Counts;
+        var counts = report.Counts;
         sb.Append($"<h2>{(de ? "Ergebnis" : "Result")}</h2><table class=\"counts\">");
-        Count("alert", CoreTexts.Outcome(ItemOutcome.Detected, de), c2.Detected);
-        Count("warn", CoreTexts.Outcome(ItemOutcome.Suspicious, de), c2.Suspicious);
+        Count("alert", CoreTexts.Outcome(ItemOutcome.Detected, de), counts.Detected);
+        Count("warn", CoreTexts.Outcome(ItemOutcome.Suspicious, de), counts.Suspicious);
         // The plural is made by appending a letter, which assumes the Hint label is a singular
         // that takes this suffix.
-        Count("warn", CoreTexts.Outcome(ItemOutcome.Hint, de) + (de ? "e" : "s"), c2.Hints);
-        Count("muted", CoreTexts.Outcome(ItemOutcome.Unchecked, de), c2.Unchecked);
-        Count("ok", CoreTexts.Outcome(ItemOutcome.NoFinding, de), c2.NoFinding);
-        Count("muted", CoreTexts.Outcome(ItemOutcome.Skipped, de), c2.Skipped);
-        sb.Append($"<tr><td></td><td>{(de ? "Dateien insgesamt" : "Files in total")}</td><td class=\"num\">{c2.Total.ToString("N0", c)}</td></tr></table>");
+        Count("warn", CoreTexts.Outcome(ItemOutcome.Hint, de) + (de ? "e" : "s"), counts.Hints);
+        Count("muted", CoreTexts.Outcome(ItemOutcome.Unchecked, de), counts.Unchecked);
+        Count("ok", CoreTexts.Outcome(ItemOutcome.NoFinding, de), counts.NoFinding);
+        Count("muted", CoreTexts.Outcome(ItemOutcome.Skipped, de), counts.Skipped);
+        sb.Append($"<tr><td></td><td>{(de ? "Dateien insgesamt" : "Files in total")}</td><td class=\"num\">{counts.Total.ToString("N0", c)}</td></tr></table>");
 
         sb.Append("<p>").Append(EncodeText(Summary(report, de))).Append("</p>");
 
@@ -214,7 +213,7 @@ public static class ReportWriter
     public static string Summary(ScanReport r, bool de)
     {
         var c = r.Counts;
-        var ci = System.Globalization.CultureInfo.GetCultureInfo(de ? "de-DE" : "en-US");
+        var ci = CultureInfo.GetCultureInfo(de ? "de-DE" : "en-US");
         string N(long v) => v.ToString("N0", ci);
         string files = N(c.NoFinding);
 
