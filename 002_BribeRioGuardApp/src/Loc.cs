@@ -110,11 +110,11 @@ public sealed class Loc : INotifyPropertyChanged
         // example, N("res.detected", 1) picks "res.detected.one" ("1 Fund"), while 0 or 2 pick
         // "res.detected" ("0 Funde", "2 Funde"). Keys without a ".one" entry, such as
         // "ov.counts.suspicious", always get the plural text.
-        string plural = Texts.ContainsKey(singular) && count == 1 ? singular : key;
+        string chosen = Texts.ContainsKey(singular) && count == 1 ? singular : key;
         // The count is formatted as grouped text before substitution. 12345 becomes "12.345" in
         // German and "12,345" in English. Only this one argument is passed, so the chosen text may
         // use {0} and nothing higher. The ".one" texts write a literal 1 and ignore the argument.
-        return string.Format(Instance.Culture, Instance[plural], count.ToString("N0", Instance.Culture));
+        return string.Format(Instance.Culture, Instance[chosen], count.ToString("N0", Instance.Culture));
     }
 
     /// <summary>
@@ -156,14 +156,14 @@ public sealed class Loc : INotifyPropertyChanged
         ["common.off"] = ("Aus", "Off"),
         ["win.minimize"] = ("Minimieren", "Minimise"),
         ["win.maximize"] = ("Maximieren", "Maximise"),
-        ["m4.themeLight"] = ("Hell", "Light"),
-        ["m4.themeDark"] = ("Dunkel", "Dark"),
+        ["set.themeLight"] = ("Hell", "Light"),
+        ["set.themeDark"] = ("Dunkel", "Dark"),
 
         // Shell and navigation
         ["nav.home"] = ("Start", "Home"),
         ["nav.tools"] = ("Werkzeuge", "Tools"),
 
-        // Banners (M4)
+        // Banners
         ["home.run.title"] = ("Prüfung läuft", "Scan running"),
         ["home.run.text"] = ("Omni sieht sich die Dateien an …", "Omni is looking at the files …"),
         ["home.run.open"] = ("Zur Prüfung", "Go to the scan"),
@@ -187,7 +187,7 @@ public sealed class Loc : INotifyPropertyChanged
         ["home.ok.hints"] = ("{0} Hinweise zum Ansehen.", "{0} notices to look at."),
         ["home.ok.hints.one"] = ("1 Hinweis zum Ansehen.", "1 notice to look at."),
 
-        // Start screen (M4)
+        // Start screen
         ["home.quick"] = ("Schnellprüfung", "Quick scan"),
         ["home.newQuick"] = ("Neue Schnellprüfung", "New quick scan"),
         ["home.choose"] = ("Ordner prüfen …", "Scan folder …"),
@@ -206,7 +206,7 @@ public sealed class Loc : INotifyPropertyChanged
         ["home.tip.none"] = ("Alles, was Windows über Virenschutz, Firewall und Updates meldet, ist in Ordnung.", "Everything Windows reports about antivirus, firewall and updates is fine."),
         ["home.drop"] = ("Dateien, Ordner oder gespeicherte E-Mails einfach auf das Fenster ziehen – ich prüfe sie samt Anhängen.", "Simply drag files, folders or saved emails onto the window – I check them including attachments."),
 
-        // Scan page (M4)
+        // Scan page
         ["scan.queued"] = ("Wird nach der laufenden Prüfung geprüft.", "Will be checked after the current scan."),
         ["scan.p.quick"] = ("Schnellprüfung", "Quick scan"),
         ["scan.p.quickHint"] = ("Downloads, Desktop, Outlook-Anhänge, Zwischendateien und Autostarts", "Downloads, desktop, Outlook attachments, temporary files and autostarts"),
@@ -528,7 +528,7 @@ public sealed class Loc : INotifyPropertyChanged
         ["set.version"] = ("Fassung {0} · Regeln {1}", "Version {0} · rules {1}"),
         ["set.report"] = ("Fehlalarm oder Sicherheitslücke melden: reports.example", "Report a false positive or a vulnerability: reports.example"),
 
-        // About (M4)
+        // About
         ["about.tagline"] = ("Kostenloser Sicherheitscheck für Windows. Ohne Konto, vollständig auf Ihrem Rechner.", "Free security check for Windows. No account, entirely on your computer."),
         ["about.offline"] = ("Guard überträgt keine Daten. Den Inhalt von Dateien prüft Ihr Virenschutz über AMSI; dessen eigene Einstellungen (etwa Cloud-Schutz) gelten dabei.", "Guard transmits no data. Your antivirus checks file content through AMSI; its own settings (such as cloud protection) apply."),
         ["about.mascot"] = ("Omni ist das Maskottchen von Guard und erklärt Ergebnisse in einfachen Worten. Er ist kein KI-Dienst und schickt nichts weg.", "Omni is Guard's mascot and explains results in plain words. He is no AI service and sends nothing anywhere."),
@@ -539,7 +539,7 @@ public sealed class Loc : INotifyPropertyChanged
         ["about.learnMore"] = ("BribeRio kennenlernen", "Discover BribeRio"),
         ["about.notices"] = ("Hinweise zu Drittanbietern", "Third-party notices"),
 
-        // States (M4)
+        // States
         ["state.Good"] = ("In Ordnung", "OK"),
         ["state.Attention"] = ("Achtung", "Attention"),
         ["state.Problem"] = ("Problem", "Problem"),

@@ -439,12 +439,11 @@ internal static class Screenshots
 
     private static void SampleSystem(MainViewModel main)
     {
-        var ms = new SignatureInfo(SignatureState.Valid, "Microsoft Windows", true);
         var list = new List<AutostartEntry>
         {
             Entry("Updater", AutostartSource.RegistryRun, @"HKCU\Software\Microsoft\Windows\CurrentVersion\Run",
                 @"powershell.exe -w hidden -enc SQBFAFgAIAAoAE4AZQB3AC0ATwBiAGoAZQBjAHQAKQA=",
-                @"C:\Windows\System32\WindowsPowerShell\v1.0\powershell.exe", ms, machine: false, toggle: true, enabled: true,
+                @"C:\Windows\System32\WindowsPowerShell\v1.0\powershell.exe", new SignatureInfo(SignatureState.Valid, "Microsoft Windows", true), machine: false, toggle: true, enabled: true,
                 F("AU-003", "u", new Evidence("autostart", "SCRIPT_HOST", "powershell.exe"),
                     new Evidence("autostart", "STRONG_ARGS", "-enc -w hidden"))),
             Entry("Druckerhilfe", AutostartSource.RegistryRun, @"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Run",
@@ -522,8 +521,8 @@ internal static class Screenshots
     {
         // The Firefox profile is left unchecked. Enum.Parse throws if a name is not a BrowserKind
         // member.
-        var profiles = new (string D, string P)[] { ("Chrome", "Büro"), ("Edge", "Standard"), ("Firefox", "default-release") }
-            .Select(p => new ProfileVm(new BrowserProfile(Enum.Parse<BrowserKind>(p.D), p.P, p.P, "")) { IsChecked = p.D != "Firefox" }).ToList();
+        var profiles = new (string Browser, string Profile)[] { ("Chrome", "Büro"), ("Edge", "Standard"), ("Firefox", "default-release") }
+            .Select(p => new ProfileVm(new BrowserProfile(Enum.Parse<BrowserKind>(p.Browser), p.Profile, p.Profile, "")) { IsChecked = p.Browser != "Firefox" }).ToList();
         List<BrowserRowVm> rows =
         [
             new BrowserRowVm
@@ -578,12 +577,12 @@ internal static class Screenshots
     /// <summary>
     /// Der aktuelle Muster-Bericht und zwei frei erfundene frühere Durchläufe.
     /// </summary>
-    private static IEnumerable<BribeRio.Guard.Core.Storage.ReportEntry> SampleReports(ScanReport current)
+    private static IEnumerable<ReportEntry> SampleReports(ScanReport current)
     {
-        yield return new BribeRio.Guard.Core.Storage.ReportEntry("muster1.json", current);
+        yield return new ReportEntry("muster1.json", current);
         ProviderInfo? prov = current.Provider;
         // The counts of each invented report add up to its Total: here 371 + 1 + 2 + 38 = 412.
-        yield return new BribeRio.Guard.Core.Storage.ReportEntry("muster2.json", new ScanReport
+        yield return new ReportEntry("muster2.json", new ScanReport
         {
             Mode = ScanMode.Full, State = ScanState.Completed,
             StartedUtc = DateTimeOffset.UtcNow.AddDays(-2).AddHours(-3),
@@ -592,7 +591,7 @@ internal static class Screenshots
             Counts = new ScanCounts { Total = 412, NoFinding = 371, Hints = 1, Unchecked = 2, Skipped = 38 }
         });
         // Here 802 + 5 + 204 = 1011. This cancelled run also reports 820 items it did not reach.
-        yield return new BribeRio.Guard.Core.Storage.ReportEntry("muster3.json", new ScanReport
+        yield return new ReportEntry("muster3.json", new ScanReport
         {
             Mode = ScanMode.Quick, State = ScanState.Cancelled,
             StartedUtc = DateTimeOffset.UtcNow.AddDays(-9), FinishedUtc = DateTimeOffset.UtcNow.AddDays(-9).AddMinutes(2),

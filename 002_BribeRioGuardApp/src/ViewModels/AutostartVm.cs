@@ -66,14 +66,13 @@ public sealed class AutostartVm : ObservableObject
     {
         get
         {
-            IReadOnlyList<Fact> fs =
+            return
             [
                 new(Loc.De ? "Ort" : "Location", Entry.Location, false),
                 new(Loc.De ? "Datei" : "File", Entry.FilePath ?? "–", false),
                 new(Loc.T("fd.signature"), CoreTexts.Signature(Entry.Signature, Loc.De), false),
                 new(Loc.De ? "Gilt für" : "Applies to", ScopeText + (Entry.RunAs != null ? $" · {Entry.RunAs}" : ""), false),
             ];
-            return fs;
         }
     }
 

@@ -137,13 +137,13 @@ public sealed partial class BrowserViewModel : ObservableObject, IPage
 
     private void LoadDownloadFolder()
     {
-        var col3 = Loc.T("br.folder");
+        var folder = Loc.T("br.folder");
         var exists = Loc.T("br.exists");
         var files = DownloadFolder.List();
         var rows = files.Select(f => new BrowserRowVm
         {
             Name = System.IO.Path.GetFileName(f.Path),
-            Profile = col3,
+            Profile = folder,
             Col3 = Fmt.Date(new System.DateTimeOffset(f.LastWriteUtc, System.TimeSpan.Zero)),
             Col4 = f.Zone?.HostUrl is { } host ? HostOnly(host) : CoreTexts.Zone(f.Zone, Loc.De),
             Col5 = exists,

@@ -1,4 +1,5 @@
 using System.Windows;
+using BribeRio.Guard.Core.Rules;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -29,7 +30,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IPage
     /// In screenshot mode a generic path is shown instead of the real data folder.
     /// </summary>
     public string DataFolder => _main.ScreenshotMode ? @"%LOCALAPPDATA%\BribeRio Guard" : _main.Data.Root;
-    public string VersionLine => Loc.F("set.version", _main.Version, 2);
+    public string VersionLine => Loc.F("set.version", _main.Version, RuleCatalog.Version);
     /// <summary>
     /// Raising the change makes bindings read VersionLine again each time the page is shown.
     /// </summary>

@@ -214,10 +214,10 @@ public sealed partial class SystemViewModel : ObservableObject, IPage
         }
         // These count New entries, Changed entries, and baseline entries that are no longer
         // present.
-        var changed = _all.Count(a => a.Change == AutostartBaseline.Change.New);
-        var changedLoc = _all.Count(a => a.Change == AutostartBaseline.Change.Changed);
+        var added = _all.Count(a => a.Change == AutostartBaseline.Change.New);
+        var changed = _all.Count(a => a.Change == AutostartBaseline.Change.Changed);
         var removed = b.Removed(CachedAutostarts).Count;
-        BaselineText = Loc.F("sys.baselineFrom", Fmt.When(b.TakenUtc), changed, changedLoc, removed);
+        BaselineText = Loc.F("sys.baselineFrom", Fmt.When(b.TakenUtc), added, changed, removed);
     }
 
     [RelayCommand]
